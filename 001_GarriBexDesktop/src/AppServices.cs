@@ -223,7 +223,7 @@ public sealed class AppServices : IAsyncDisposable
                 }
                 // A transient result keeps the session alive only while the current lease is still
                 // valid; once the lease lapses, the same result falls through to logout below.
-                if (validation == SessionValidationKind.Transient && Auth.AuthorizationLeaseValid)
+                if (validation == SessionValidationKind.TransientFailure && Auth.AuthorizationLeaseValid)
                 {
                     LicenseVerified?.Invoke();
                     // Quedas de rede não podem derrubar o motor do streamer.
@@ -239,7 +239,7 @@ public sealed class AppServices : IAsyncDisposable
                 // LicenseInvalidated so the overlay policy is refreshed before listeners react to
                 // the logout, and the loop exits for good.
                 Auth.Logout();
-                AppLogger.Info("Auth", validation == SessionValidationKind.Rejected
+                AppLogger.Info("Auth", validation == SessionValidationKind.Revoked
                     ? "A sessão foi recusada/revogada pelo servidor e foi encerrada."
                     : "A tolerância temporária da sessão expirou; novo login necessário.");
                 EntitlementsChanged?.Invoke();

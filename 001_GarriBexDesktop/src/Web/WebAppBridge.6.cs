@@ -223,22 +223,22 @@ public sealed partial class WebAppBridge : IDisposable
     private static string TriggerTypeLabel(RuleTriggerType trigger) => trigger switch
     {
         RuleTriggerType.Gift => "PRESENTE",
-        RuleTriggerType.Like => "CURTIDAS",
+        RuleTriggerType.Likes => "CURTIDAS",
         RuleTriggerType.Comment => "COMENTÁRIO",
         RuleTriggerType.Follow => "SEGUIR",
         RuleTriggerType.Share => "COMPARTILHAR",
         RuleTriggerType.Join => "ENTRAR",
         RuleTriggerType.Subscribe => "SUPER FÃ",
         RuleTriggerType.CoinRange => "FAIXA DE MOEDAS",
-        RuleTriggerType.Repeat => "TEMPORIZADOR",
+        RuleTriggerType.Timer => "TEMPORIZADOR",
         _ => trigger.ToString().ToUpperInvariant()
     };
 
     private static string TriggerBadgeText(EventRule r) => r.Trigger switch
     {
-        RuleTriggerType.Like => r.Threshold.ToString(),
+        RuleTriggerType.Likes => r.Threshold.ToString(),
         RuleTriggerType.Follow or RuleTriggerType.Share or RuleTriggerType.Subscribe => "1x",
-        RuleTriggerType.Repeat => $"{r.Threshold}s",
+        RuleTriggerType.Timer => $"{r.Threshold}s",
         RuleTriggerType.CoinRange => $"{r.CoinMin}-{r.CoinMax}",
         _ => ""
     };
@@ -248,24 +248,24 @@ public sealed partial class WebAppBridge : IDisposable
         RuleTriggerType.Gift => string.IsNullOrWhiteSpace(r.TriggerLabel)
             ? "Escolher presente"
             : r.TriggerCoinValue > 0 ? $"{r.TriggerLabel} · {r.TriggerCoinValue:N0} moedas" : r.TriggerLabel,
-        RuleTriggerType.Like => $"{r.Threshold:N0} curtidas",
+        RuleTriggerType.Likes => $"{r.Threshold:N0} curtidas",
         RuleTriggerType.Comment => string.IsNullOrWhiteSpace(r.TriggerKey) ? "Palavra-chave" : r.TriggerKey,
         RuleTriggerType.Follow => "Novo seguidor",
         RuleTriggerType.Share => "Compartilhamento",
         RuleTriggerType.Join => "Entrada na LIVE",
         RuleTriggerType.Subscribe => "Assinatura / Super Fã",
         RuleTriggerType.CoinRange => $"{r.CoinMin:N0}–{r.CoinMax:N0} moedas",
-        RuleTriggerType.Repeat => $"A cada {r.Threshold}s",
+        RuleTriggerType.Timer => $"A cada {r.Threshold}s",
         _ => r.TriggerLabel
     };
 
     private static string AudienceLabel(EventRule r) => r.AudienceFilter switch
     {
-        AudienceFilterType.Viewers => "VISITANTES",
-        AudienceFilterType.Followers => "SEGUIDORES",
-        AudienceFilterType.Friends => "AMIGOS",
-        AudienceFilterType.SpecificUser => string.IsNullOrWhiteSpace(r.AudienceUsername) ? "USUÁRIO" : "@" + r.AudienceUsername.TrimStart('@'),
-        AudienceFilterType.SuperFans => "SUPER FÃS",
+        AudienceFilterType.Guest => "VISITANTES",
+        AudienceFilterType.Follower => "SEGUIDORES",
+        AudienceFilterType.Friend => "AMIGOS",
+        AudienceFilterType.Username => string.IsNullOrWhiteSpace(r.AudienceUsername) ? "USUÁRIO" : "@" + r.AudienceUsername.TrimStart('@'),
+        AudienceFilterType.Subscriber => "SUPER FÃS",
         _ => "TODOS"
     };
 

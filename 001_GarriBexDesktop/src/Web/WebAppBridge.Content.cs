@@ -147,17 +147,17 @@ public sealed partial class WebAppBridge
     private static LiveEvent BuildTestEvent(EventRule rule, List<ObservedGift> gifts)
     {
         // The test viewer is a subscriber only for subscriber rules; it is always a follower.
-        var user = new LiveUser { Id = "web-test", UniqueId = "teste", Nickname = "Viewer Teste", IsFollower = true, IsSubscriber = rule.Trigger == RuleTriggerType.Subscriber };
+        var user = new LiveUser { Id = "web-test", UniqueId = "teste", Nickname = "Viewer Teste", IsFollower = true, IsSubscriber = rule.Trigger == RuleTriggerType.Subscribe };
         return rule.Trigger switch
         {
-            RuleTriggerType.Like => new LiveEvent { Type = LiveEventType.Like, Likes = rule.Threshold, User = user },
+            RuleTriggerType.Likes => new LiveEvent { Type = LiveEventType.Like, Likes = rule.Threshold, User = user },
             RuleTriggerType.Follow => new LiveEvent { Type = LiveEventType.Follow, User = user },
-            RuleTriggerType.Join => new LiveEvent { Type = LiveEventType.UserJoin, User = user },
-            RuleTriggerType.Chat => new LiveEvent { Type = LiveEventType.Comment, Comment = rule.TriggerKey, User = user },
-            RuleTriggerType.Subscriber => new LiveEvent { Type = LiveEventType.Subscribe, User = user },
+            RuleTriggerType.Join => new LiveEvent { Type = LiveEventType.Join, User = user },
+            RuleTriggerType.Comment => new LiveEvent { Type = LiveEventType.Comment, Comment = rule.TriggerKey, User = user },
+            RuleTriggerType.Subscribe => new LiveEvent { Type = LiveEventType.Subscribe, User = user },
             RuleTriggerType.Share => new LiveEvent { Type = LiveEventType.Share, User = user },
             RuleTriggerType.ControlPanelEvent => new LiveEvent { Type = LiveEventType.EmbeddedUiEvent, RawType = rule.Id, User = user },
-            RuleTriggerType.CoinThreshold => new LiveEvent { Type = LiveEventType.Gift, User = user, Gift = new LiveGift { Id = "test-coin", Name = "Presente teste", Coins = Math.Max(1, rule.CoinMin), Amount = 1, DeltaAmount = 1 } },
+            RuleTriggerType.CoinRange => new LiveEvent { Type = LiveEventType.Gift, User = user, Gift = new LiveGift { Id = "test-coin", Name = "Presente teste", Coins = Math.Max(1, rule.CoinMin), Amount = 1, DeltaAmount = 1 } },
             _ => new LiveEvent
             {
                 Type = LiveEventType.Gift,

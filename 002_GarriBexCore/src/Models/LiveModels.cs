@@ -26,10 +26,12 @@ public enum AudienceFilterType { Anyone, Guest, Follower, Friend, Username, Subs
 public enum LiveEventType
 {
     Gift, Like, Follow, Share, Comment, Join,
-    Subscribe, Timer, ViewerCount, Connected, Disconnected, LiveEnded, Leave
+    Subscribe, Timer, ViewerCount, Connected, Disconnected, LiveEnded, Leave,
+    DeadFan, EmbeddedUiEvent, Unknown
 }
 
 public enum RuleTriggerType
 {
-    Gift, Likes, Comment, Follow, Share, Join, Subscribe, CoinRange, Timer
+    Gift, Likes, Comment, Follow, Share, Join, Subscribe, CoinRange, Timer,
+    DeadFans, ControlPanelEvent
 }

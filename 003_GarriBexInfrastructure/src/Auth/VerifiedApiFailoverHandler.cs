@@ -9,6 +9,16 @@ public sealed class VerifiedApiFailoverHandler : DelegatingHandler
     public const string PreviewOrigin = "https://preview-api.example";
     private readonly Uri _primary, _preview; private readonly SemaphoreSlim _healthGate=new(1,1); private DateTimeOffset _healthValidUntil;
     private volatile bool _usePreview; public string ActiveOrigin => _usePreview ? _preview.GetLeftPart(UriPartial.Authority) : _primary.GetLeftPart(UriPartial.Authority);
+    /// <summary>
+    /// The primary origin is the configured API; the fallback must be an authorized HTTPS origin and
+    /// defaults to the preview origin when none is configured.
+    /// </summary>
+    public VerifiedApiFailoverHandler(string primaryOrigin, string? fallbackOrigin)
+    {
+        _primary = new Uri(primaryOrigin.TrimEnd('/') + "/", UriKind.Absolute);
+        _preview = ValidateOrigin(string.IsNullOrWhiteSpace(fallbackOrigin) ? PreviewOrigin : fallbackOrigin, new Uri(PreviewOrigin).IdnHost);
+        InnerHandler = new HttpClientHandler();
+    }
     private static Uri ValidateOrigin(string value, params string[] allowedHosts)
     {
         if(!Uri.TryCreate(value,UriKind.Absolute,out var u)||u.Scheme!=Uri.UriSchemeHttps||!u.IsDefaultPort||u.AbsolutePath!="/"||u.UserInfo.Length!=0||u.Query.Length!=0||u.Fragment.Length!=0||!allowedHosts.Contains(u.IdnHost,StringComparer.OrdinalIgnoreCase))throw new ArgumentException("A API aceita somente as origens HTTPS GarriBex autorizadas.");

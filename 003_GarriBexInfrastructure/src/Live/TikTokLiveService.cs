@@ -1,4 +1,3 @@
-using GarriBex.Core.Interfaces;
 using GarriBex.Core.Models;
 using GarriBex.Infrastructure.Logging;
 using System.Collections;
@@ -467,7 +466,7 @@ public sealed class TikTokLiveService:ILiveService,IAsyncDisposable
     private void OnRoomUpdate(TikTokLiveClient sender,RoomUpdate e)
     {
         if(!ReferenceEquals(sender,_client))return;
-        Emit(new LiveEvent{Type=LiveEventType.RoomUpdate,ViewerCount=Math.Max(0,GetInt(e,ClampToInt(e.NumberOfViewers),"NumberOfViewers","ViewerCount","Viewers","MemberCount","UserCount")),RawType="roomUpdate",InteractionCount=0});
+        Emit(new LiveEvent{Type=LiveEventType.ViewerCount,ViewerCount=Math.Max(0,GetInt(e,ClampToInt(e.NumberOfViewers),"NumberOfViewers","ViewerCount","Viewers","MemberCount","UserCount")),RawType="roomUpdate",InteractionCount=0});
     }
     private void OnLiveEnded(TikTokLiveClient sender,ControlMessage e)
     {
@@ -483,7 +482,7 @@ public sealed class TikTokLiveService:ILiveService,IAsyncDisposable
     private void OnChat(TikTokLiveClient sender,Chat e)
     {
         if(!ReferenceEquals(sender,_client))return;
-        Emit(new LiveEvent{Type=LiveEventType.Chat,User=UserFromCandidates(e.Sender,GetMember(e,"User","Author","FromUser"),e),Comment=e.Message??GetString(e,"Message","Content","Comment","Text")??"",InteractionCount=1,RawType="chat"});
+        Emit(new LiveEvent{Type=LiveEventType.Comment,User=UserFromCandidates(e.Sender,GetMember(e,"User","Author","FromUser"),e),Comment=e.Message??GetString(e,"Message","Content","Comment","Text")??"",InteractionCount=1,RawType="chat"});
     }
     private void OnFollow(TikTokLiveClient sender,Follow e)
     {

@@ -140,7 +140,7 @@ public sealed class GarriBexRuntime : IAsyncDisposable
         _overlay.SetRules(fresh);
         // Drops due times for rules that no longer exist, are disabled, or stopped being timer
         // rules, so a re-enabled timer starts a fresh interval.
-        foreach (var id in _timerDue.Keys.Where(id => !fresh.Any(r => r.Id == id && r.Enabled && r.Trigger == RuleTriggerType.TimerInterval))) _timerDue.TryRemove(id, out _);
+        foreach (var id in _timerDue.Keys.Where(id => !fresh.Any(r => r.Id == id && r.Enabled && r.Trigger == RuleTriggerType.Timer))) _timerDue.TryRemove(id, out _);
         StateChanged?.Invoke();
     }
 
@@ -245,7 +245,7 @@ public sealed class GarriBexRuntime : IAsyncDisposable
                 // next ConnectLiveAsync.
                 if (!_live.IsConnected) continue;
                 var now = DateTimeOffset.UtcNow;
-                foreach (var rule in _ruleCache.Where(r => r.Enabled && r.Trigger == RuleTriggerType.TimerInterval))
+                foreach (var rule in _ruleCache.Where(r => r.Enabled && r.Trigger == RuleTriggerType.Timer))
                 {
                     var seconds = Math.Clamp(rule.Threshold, 1, 86400);
                     // First sight of a timer rule schedules it one interval ahead instead of
@@ -255,7 +255,7 @@ public sealed class GarriBexRuntime : IAsyncDisposable
                     _timerDue[rule.Id] = now.AddSeconds(seconds);
                     // Timer ticks are routed through the normal event path; RawType carries the
                     // rule id so the rule engine can tell which timer fired.
-                    await HandleLiveEventAsync(new LiveEvent { Type = LiveEventType.TimerTick, RawType = rule.Id, User = new LiveUser { Id = "timer", UniqueId = "timer", Nickname = "Temporizador" } });
+                    await HandleLiveEventAsync(new LiveEvent { Type = LiveEventType.Timer, RawType = rule.Id, User = new LiveUser { Id = "timer", UniqueId = "timer", Nickname = "Temporizador" } });
                 }
             }
             catch (OperationCanceledException) { break; }
@@ -279,7 +279,7 @@ public sealed class GarriBexRuntime : IAsyncDisposable
         SignalLiveContext();
         // System and timer events are not sent to the game as display events; they still reach the
         // overlay, history and context.
-        if (evt.Type is not LiveEventType.TimerTick and not LiveEventType.ViewerSync and not LiveEventType.LiveConnected and not LiveEventType.LiveDisconnected and not LiveEventType.LiveEnded)
+        if (evt.Type is not LiveEventType.Timer and not LiveEventType.ViewerCount and not LiveEventType.Connected and not LiveEventType.Disconnected and not LiveEventType.LiveEnded)
         {
             var timestampMs = evt.Timestamp.ToUnixTimeMilliseconds();
             await _bridge.SendLiveEventAsync(new LiveDisplayEventMessage
@@ -317,13 +317,13 @@ public sealed class GarriBexRuntime : IAsyncDisposable
 
         // End and disconnect events close the session and skip rule matching; ViewerSync and
         // LiveConnected only refresh state.
-        if (evt.Type is LiveEventType.LiveDisconnected or LiveEventType.LiveEnded)
+        if (evt.Type is LiveEventType.Disconnected or LiveEventType.LiveEnded)
         {
             await FinalizeLiveSessionAsync();
             StateChanged?.Invoke();
             return;
         }
-        if (evt.Type is LiveEventType.ViewerSync or LiveEventType.LiveConnected)
+        if (evt.Type is LiveEventType.ViewerCount or LiveEventType.Connected)
         {
             StateChanged?.Invoke();
             return;
@@ -438,7 +438,7 @@ public sealed class GarriBexRuntime : IAsyncDisposable
         }
         // Events with no viewer count leave viewers unchanged, except ViewerSync, which may set it
         // to 0. The peak read/write pair is not atomic; concurrent updates can leave a lower peak.
-        if (evt.ViewerCount > 0 || evt.Type == LiveEventType.ViewerSync)
+        if (evt.ViewerCount > 0 || evt.Type == LiveEventType.ViewerCount)
         {
             var viewers = Math.Max(0, evt.ViewerCount);
             Volatile.Write(ref _sessionViewers, viewers);
@@ -452,12 +452,12 @@ public sealed class GarriBexRuntime : IAsyncDisposable
             LiveEventType.Follow => $"{user} seguiu",
             LiveEventType.Share => $"{user} compartilhou",
             LiveEventType.Comment => $"{user}: {evt.Comment}",
-            LiveEventType.SuperFan => $"{user} virou Super Fã",
+            LiveEventType.Subscribe => $"{user} virou Super Fã",
             LiveEventType.Join => $"{user} entrou",
-            LiveEventType.TimerTick => "Temporizador executado",
-            LiveEventType.ViewerSync => $"{_sessionViewers} espectadores",
-            LiveEventType.LiveConnected => "LIVE conectada",
-            LiveEventType.LiveDisconnected => "LIVE desconectada",
+            LiveEventType.Timer => "Temporizador executado",
+            LiveEventType.ViewerCount => $"{_sessionViewers} espectadores",
+            LiveEventType.Connected => "LIVE conectada",
+            LiveEventType.Disconnected => "LIVE desconectada",
             LiveEventType.LiveEnded => "LIVE encerrada",
             _ => evt.Type.ToString()
         };
@@ -474,8 +474,8 @@ public sealed class GarriBexRuntime : IAsyncDisposable
         {
             LiveEventType.Like => Math.Max(0, evt.Likes),
             LiveEventType.Gift when evt.Gift is not null => Math.Max(1, evt.Gift.DeltaAmount > 0 ? evt.Gift.DeltaAmount : evt.Gift.Amount),
-            LiveEventType.Follow or LiveEventType.Share or LiveEventType.Comment or LiveEventType.Join or LiveEventType.SuperFan => Math.Max(1, evt.InteractionCount),
-            LiveEventType.TimerTick => 1,
+            LiveEventType.Follow or LiveEventType.Share or LiveEventType.Comment or LiveEventType.Join or LiveEventType.Subscribe => Math.Max(1, evt.InteractionCount),
+            LiveEventType.Timer => 1,
             _ => 0
         };
 

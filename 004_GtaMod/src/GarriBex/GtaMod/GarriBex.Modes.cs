@@ -1,5 +1,3 @@
-namespace GarriBex.GtaMod
-{
     using System.Collections.Generic;
     using GTA;
     using GTA.Math;
@@ -450,7 +448,7 @@ namespace GarriBex.GtaMod
         /// Shared cycling rule: an unknown current value counts as index 0, and the step is one
         /// place either way with wrap-around. A null or empty array makes this throw.
         /// </summary>
-        private string CycleStringValue(string current, int delta, string[] values)
+        private string CycleStringValue(string current, int delta, params string[] values)
         {
             int i = Array.IndexOf(values, current);
             if (i < 0) i = 0;
@@ -486,4 +484,3 @@ namespace GarriBex.GtaMod
             return 1;
         }
     }
-}
