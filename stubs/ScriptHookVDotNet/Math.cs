@@ -9,18 +9,15 @@ namespace GTA.Math
         public Vector3(float x, float y, float z) { X = x; Y = y; Z = z; }
         public static Vector3 Zero => new Vector3(0f, 0f, 0f);
         public float Length() => (float)System.Math.Sqrt(X * X + Y * Y + Z * Z);
-        public float LengthSquared() => X * X + Y * Y + Z * Z;
-        public Vector3 Normalized { get { float l = Length(); return l > 0f ? this / l : Zero; } }
+        internal float LengthSquared() => X * X + Y * Y + Z * Z;
+        internal Vector3 Normalized { get { float l = Length(); return l > 0f ? this / l : Zero; } }
         public void Normalize() { this = Normalized; }
-        public float DistanceTo(Vector3 other) => (this - other).Length();
-        public static float Distance(Vector3 a, Vector3 b) => (a - b).Length();
         public static float Dot(Vector3 a, Vector3 b) => a.X * b.X + a.Y * b.Y + a.Z * b.Z;
-        public static Vector3 Cross(Vector3 a, Vector3 b) => new Vector3(a.Y * b.Z - a.Z * b.Y, a.Z * b.X - a.X * b.Z, a.X * b.Y - a.Y * b.X);
+        internal static Vector3 Cross(Vector3 a, Vector3 b) => new Vector3(a.Y * b.Z - a.Z * b.Y, a.Z * b.X - a.X * b.Z, a.X * b.Y - a.Y * b.X);
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static Vector3 operator -(Vector3 a) => new Vector3(-a.X, -a.Y, -a.Z);
         public static Vector3 operator *(Vector3 a, float s) => new Vector3(a.X * s, a.Y * s, a.Z * s);
-        public static Vector3 operator *(float s, Vector3 a) => a * s;
         public static Vector3 operator /(Vector3 a, float s) => new Vector3(a.X / s, a.Y / s, a.Z / s);
         public static bool operator ==(Vector3 a, Vector3 b) => a.Equals(b);
         public static bool operator !=(Vector3 a, Vector3 b) => !a.Equals(b);

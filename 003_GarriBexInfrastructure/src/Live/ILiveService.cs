@@ -9,7 +9,7 @@ public interface ILiveService : IAsyncDisposable
     /// </summary>
     event Func<LiveEvent, Task>? EventReceived;
     event Func<IReadOnlyList<ObservedGift>, Task>? GiftCatalogReceived;
-    event Action<bool, string>? ConnectionChanged;
+    event Action<bool, string?>? ConnectionChanged;
     bool IsConnected { get; }
     string? Username { get; }
     /// <summary>
