@@ -30,7 +30,7 @@ namespace GTA
         static readonly Player player = new Player();
         /// <summary>Milliseconds since the process started (first use of the host).</summary>
         public static int GameTime => unchecked(Environment.TickCount - startTick);
-//PRUNE         public static Player Player => player;
+        public static Player Player => player;
         /// <summary>Jenkins one-at-a-time hash of the lower-case text, as the game names models and weapons.</summary>
         public static int GenerateHash(string input)
         {

@@ -8,7 +8,7 @@ using GarriBex.Core.Models;
 using GarriBex.Infrastructure.Logging;
 using GarriBex.Infrastructure.Mod;
 using GarriBex.Infrastructure.Overlay;
-using GarriBex.Infrastructure.Security;
+using GarriBex.Infrastructure.Auth;
 using GarriBex.Infrastructure.Skins;
 
 namespace GarriBex.Desktop.Web;

@@ -1,6 +1,6 @@
 using System.Linq;
 using System.Text.Json;
-using GarriBex.Core.DataStore;
+using GarriBex.Core.Models;
 using GarriBex.Core.Models;
 using GarriBex.Core.Services;
 using GarriBex.Infrastructure;

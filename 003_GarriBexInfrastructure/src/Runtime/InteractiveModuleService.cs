@@ -64,7 +64,7 @@ public sealed class InteractiveModuleService : IAsyncDisposable
     /// Configs are round-tripped through JSON so callers get a detached copy rather than live
     /// objects that the worker mutates.
     /// </summary>
-    public object Settings() { lock (_gate) return new { active = _active, status = _status, hasApiKey = _key.Length > 0, triggerLimit = TriggerLimit(), actionLimit = ActionLimit(), config = JsonSerializer.Deserialize<JsonElement>(JsonSerializer.Serialize(_configs.Values, Json)), platforms = PlatformModuleRegistry.Modules }; }
+    public object Settings() { lock (_gate) return new { active = _active, status = _status, hasApiKey = _key.Length > 0, triggerLimit = TriggerLimit(), actionLimit = ActionLimit(), configs = JsonSerializer.Deserialize<JsonElement>(JsonSerializer.Serialize(_configs.Values, Json)), platforms = PlatformModuleRegistry.Modules }; }
     public async Task SaveAsync(JsonElement payload)
     {
         if (!Authorized()) throw new UnauthorizedAccessException("Conecte uma conta autorizada.");

@@ -1,0 +1,126 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.Json;
+using GarriBex.Core.Models;
+using GarriBex.Core.Services;
+using GarriBex.Infrastructure.Auth;
+using GarriBex.Infrastructure.Bridge;
+using GarriBex.Infrastructure.Data;
+using GarriBex.Infrastructure.Live;
+using GarriBex.Infrastructure.Overlay;
+using GarriBex.Infrastructure.Paths;
+using GarriBex.Infrastructure.Runtime;
+using GarriBex.Protocol;
+
+namespace GarriBex.Tests;
+
+/// <summary>A temporary studio data folder and a free loopback port.</summary>
+internal sealed class Scratch : IDisposable
+{
+    public AppPaths Paths { get; } = new(Path.Combine(Path.GetTempPath(), "garribex-test-" + Guid.NewGuid().ToString("N")));
+    public static int FreePort() { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); var port = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return port; }
+    public void Dispose() { try { Directory.Delete(Paths.Root, true); } catch (IOException) { } }
+}
+
+/// <summary>A TCP client in the mod's place: line-delimited JSON in both directions.</summary>
+internal sealed class FakeMod : IDisposable
+{
+    private readonly TcpClient _client = new();
+    private StreamReader _reader = null!;
+    private StreamWriter _writer = null!;
+
+    public static async Task<FakeMod> ConnectAsync(int port, string token)
+    {
+        var mod = new FakeMod();
+        await mod._client.ConnectAsync(IPAddress.Loopback, port);
+        var stream = mod._client.GetStream();
+        mod._reader = new StreamReader(stream, Encoding.UTF8);
+        mod._writer = new StreamWriter(stream, new UTF8Encoding(false)) { AutoFlush = true };
+        await mod.SendAsync(new { type = "HELLO", token, protocolVersion = "8", modVersion = "test" });
+        return mod;
+    }
+
+    public Task SendAsync(object message) => _writer.WriteLineAsync(JsonSerializer.Serialize(message));
+
+    public async Task<JsonElement> ReadAsync(double seconds = 10)
+    {
+        var line = await _reader.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(seconds)) ?? throw new EndOfStreamException();
+        return JsonDocument.Parse(line).RootElement.Clone();
+    }
+
+    public void Dispose() => _client.Dispose();
+}
+
+public class InfrastructureTests
+{
+    [Fact]
+    public async Task Bridge_handshake_rekeys_a_stale_token_and_answers_actions()
+    {
+        using var scratch = new Scratch();
+        var identity = new BridgeIdentity(scratch.Paths);
+        var port = Scratch.FreePort();
+        await using var bridge = new GameBridgeServer("127.0.0.1", port, identity);
+        await bridge.StartAsync();
+
+        using (var stale = await FakeMod.ConnectAsync(port, new string('0', 64)))
+        {
+            var rekey = await stale.ReadAsync();
+            Assert.Equal("REKEY", rekey.GetProperty("type").GetString());
+            Assert.Equal(identity.Token, rekey.GetProperty("token").GetString());
+        }
+
+        using var mod = await FakeMod.ConnectAsync(port, identity.Token);
+        Assert.Equal("READY", (await mod.ReadAsync()).GetProperty("type").GetString());
+        var pending = bridge.SendActionAsync(new GameActionMessage { Action = "vehicle.spawn" });
+        var action = await mod.ReadAsync();
+        Assert.Equal("ACTION", action.GetProperty("type").GetString());
+        await mod.SendAsync(new { type = "ACTION_RESULT", requestId = action.GetProperty("requestId").GetString(), success = true });
+        Assert.True((await pending).Success);
+    }
+
+    [Fact]
+    public async Task Overlay_serves_its_page_and_a_state_with_events_and_rule_executions()
+    {
+        using var scratch = new Scratch();
+        var port = Scratch.FreePort();
+        await using var overlay = new OverlayServer(scratch.Paths, port);
+        await overlay.StartAsync();
+        var gift = new LiveEvent { Type = LiveEventType.Gift, User = new LiveUser { Id = "1", UniqueId = "ana", Nickname = "Ana" }, Gift = new LiveGift { Id = "5655", Name = "Rose", Coins = 5 } };
+        overlay.AddLiveEvent(gift);
+        overlay.ShowRuleExecution(new RuleExecution { Rule = new EventRule { Name = "Rosa", Actions = [new RuleActionDefinition { Name = "Panto" }] }, SourceEvent = gift });
+
+        using var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{port}") };
+        Assert.Contains("<!doctype html>", await http.GetStringAsync("/"));
+        using var state = JsonDocument.Parse(await http.GetStringAsync("/api/state"));
+        var root = state.RootElement.GetProperty("state");
+        Assert.Equal("Gift", root.GetProperty("lastEvent").GetProperty("type").GetString());
+        Assert.Equal(5, root.GetProperty("giftCoins").GetInt64());
+        Assert.Equal("Panto", root.GetProperty("actionFeed")[0].GetProperty("action").GetString());
+    }
+
+    [Fact]
+    public async Task Database_saves_lists_reorders_and_deletes_rules()
+    {
+        using var scratch = new Scratch();
+        var db = new AppDatabase(scratch.Paths);
+        await db.InitializeAsync();
+        foreach (var seeded in await db.GetRulesAsync()) await db.DeleteRuleAsync(seeded.Id);
+        var first = new EventRule { Name = "A", SortOrder = 0, Trigger = RuleTriggerType.Likes, AudienceFilter = AudienceFilterType.Follower };
+        var second = new EventRule { Name = "B", SortOrder = 1 };
+        await db.SaveRuleAsync(first);
+        await db.SaveRuleAsync(second);
+
+        var listed = await db.GetRulesAsync();
+        Assert.Equal(["A", "B"], listed.Select(r => r.Name));
+        Assert.Equal(RuleTriggerType.Likes, listed[0].Trigger);
+        Assert.Equal(AudienceFilterType.Follower, listed[0].AudienceFilter);
+
+        first.SortOrder = 2;
+        await db.SaveRuleAsync(first);
+        Assert.Equal(["B", "A"], (await db.GetRulesAsync()).Select(r => r.Name));
+
+        await db.DeleteRuleAsync(second.Id);
+        Assert.Equal("A", Assert.Single(await db.GetRulesAsync()).Name);
+    }
+}
