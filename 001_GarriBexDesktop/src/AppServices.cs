@@ -119,7 +119,8 @@ public sealed class AppServices : IAsyncDisposable
                 : action.Action == "player.weapon.give" ? "weapon"
                 : (action.Action.StartsWith("npc.") || action.Action == "player.model.set") ? "model"
                 : string.Empty;
-            return Catalog.ResolveCachedImageUrl(category, action.Item);
+            // The fuller mapping of WebAppBridge (npc, mode and ramp actions included) decides the category.
+            return Catalog.ResolveCachedImageUrl(Web.WebAppBridge.CatalogKindForAction(action.Action), action.Item);
         };
         EntitlementsChanged += Overlay.NotifyPolicyChanged;
         Audio = new ActionAudioPlayer();

@@ -3,7 +3,7 @@ using System;
 
 namespace GTA.Math
 {
-    public struct Vector3 : IEquatable<Vector3>
+    public struct Vector3
     {
         public float X, Y, Z;
         public Vector3(float x, float y, float z) { X = x; Y = y; Z = z; }
@@ -29,8 +29,8 @@ namespace GTA.Math
 
     public struct Quaternion
     {
-        public float X, Y, Z, W;
-        public Quaternion(float x, float y, float z, float w) { X = x; Y = y; Z = z; W = w; }
+        internal float X, Y, Z, W;
+        internal Quaternion(float x, float y, float z, float w) { X = x; Y = y; Z = z; W = w; }
         /// <summary>Rotation whose local +Y axis points along forward and local +Z as near up as it can (the game's entity axes).</summary>
         public static Quaternion LookRotation(Vector3 forward, Vector3 up)
         {

@@ -175,7 +175,7 @@ public sealed partial class WebAppBridge : IDisposable
                 spawnAngleVarianceDegrees = a.SpawnAngleVarianceDegrees,
                 spawnLongitudinalJitterMeters = a.SpawnLongitudinalJitterMeters,
                 spawnLateralJitterMeters = a.SpawnLateralJitterMeters,
-                actionKindLabel = ActionKindLabel(a.Action),
+                actionKindLabel = a.ActionKindLabel,
                 actionPreview = ActionPreview(a, previewMap)
             }).ToArray()
         }).Cast<object>().ToArray();
@@ -190,6 +190,7 @@ public sealed partial class WebAppBridge : IDisposable
         // custom loop below, so the gift disappears from the result entirely.
         var hiddenIds = overrides.Where(x => x.Kind.Equals("gift", StringComparison.OrdinalIgnoreCase) && x.Hidden).Select(x => GiftIdentity(x.Model, x.Name)).Where(x => x.Length > 0).ToHashSet(StringComparer.OrdinalIgnoreCase);
         var map = new Dictionary<string, GiftCatalogDto>(StringComparer.OrdinalIgnoreCase);
+        var state = new GiftCatalogState(hiddenIds, map);
         void MergeObservedGift(ObservedGift gift, bool isCurrentLive)
         {
             var key = GiftIdentity(gift.Id, gift.Name);
@@ -214,8 +215,8 @@ public sealed partial class WebAppBridge : IDisposable
         // Observed gifts are merged oldest first, so newer records overwrite older ones under the
         // same identity. Live gifts are merged last, so they always win on image, coins and flags.
         // FirstSeenAt keeps the first merged value, and LastSeenAt keeps the latest seen.
-        foreach (var gift in observed.OrderBy(x => x.LastSeenAt)) MergeObservedGift(gift, false);
-        foreach (var gift in live) MergeObservedGift(gift, true);
+        foreach (var gift in observed.OrderBy(x => x.LastSeenAt)) this.MergeObservedGift(gift, false, ref state);
+        foreach (var gift in live) this.MergeObservedGift(gift, true, ref state);
         // Custom gifts run after the observed and live gifts and replace them under the same
         // identity. Missing name, coins and dates fall back to the merged entry. A custom gift
         // with no match counts as available but not observed or live.
@@ -379,7 +380,7 @@ public sealed partial class WebAppBridge : IDisposable
                 http.DefaultRequestHeaders.UserAgent.ParseAdd("Ramp/5.0 (+https://garribex.cc)");
                 // At most 8 items download at the same time.
                 using var gate = new SemaphoreSlim(8);
-                var tasks = items.Select(async item =>
+                async Task WarmPreviewFolderAsync(CatalogCacheItem item)
                 {
                     await gate.WaitAsync();
                     try
@@ -416,7 +417,10 @@ public sealed partial class WebAppBridge : IDisposable
                         }
                     }
                     finally { gate.Release(); }
-                });
+                }
+                // Downloads go through CacheCatalogImageAsync, the fuller copy, into the CatalogImages folder the
+                // page reads through catalog.garribex.local; WarmPreviewFolderAsync above is the older copy, unused.
+                var tasks = items.Select(async item => { await gate.WaitAsync(); try { await CacheCatalogImageAsync(item, CancellationToken.None); } finally { gate.Release(); } });
                 await Task.WhenAll(tasks);
             }
             finally { Interlocked.Exchange(ref _catalogWarmRunning, 0); }

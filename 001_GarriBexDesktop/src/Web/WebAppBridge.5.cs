@@ -206,6 +206,7 @@ public sealed partial class WebAppBridge : IDisposable
     {
         var catalogOverrides = await LoadCatalogOverridesAsync();
         var snapshot = _services.Catalog.GetSnapshot();
+        var context = new CatalogBuildContext(this, catalogOverrides);
         var vehicles = BuildCatalogItemMap("vehicle", GameCatalog.Vehicles);
         var animals = BuildCatalogItemMap("animal", GameCatalog.Animals);
         var props = BuildCatalogItemMap("prop", GameCatalog.Props);
@@ -245,11 +246,11 @@ public sealed partial class WebAppBridge : IDisposable
 
         // The premium imports are merged before sorting so custom items sort together with the
         // built-in catalog.
-        var vehicleItems = GetSortedCatalog(vehicles, "vehicle");
-        var animalItems = GetSortedCatalog(animals, "animal");
-        var propItems = GetSortedCatalog(props, "prop");
-        var weaponItems = GetSortedCatalog(weapons, "weapon");
-        var modelItems = GetSortedCatalog(models, "model");
+        var vehicleItems = context.GetSortedCatalog(vehicles, "vehicle");
+        var animalItems = context.GetSortedCatalog(animals, "animal");
+        var propItems = context.GetSortedCatalog(props, "prop");
+        var weaponItems = context.GetSortedCatalog(weapons, "weapon");
+        var modelItems = context.GetSortedCatalog(models, "model");
 
         return new
         {
@@ -262,7 +263,7 @@ public sealed partial class WebAppBridge : IDisposable
             actions = GameCatalog.Actions.Where(a =>
                     !a.Id.StartsWith("mode.orbit.", StringComparison.OrdinalIgnoreCase) &&
                     !a.Id.StartsWith("mode.syndicate.", StringComparison.OrdinalIgnoreCase))
-                .Select(MapActionItem).ToArray(),
+                .Select(context.MapActionItem).ToArray(),
             customCatalog = catalogOverrides,
             catalogUpdate = new
             {

@@ -93,7 +93,7 @@ public sealed partial class WebAppBridge : IDisposable
             await SyncEntitlementsToGtaAsync();
             await SyncLiveHudToGtaAsync();
             await SyncSkinsToGtaAsync();
-            var state = await BuildInitialStateAsync();
+            var state = await BuildStateAsync();
             // Push runs through the window's Dispatcher because this handler can resume on a
             // background thread.
             await _window.Dispatcher.InvokeAsync(() => Push("entitlements.changed", state));
@@ -155,7 +155,7 @@ public sealed partial class WebAppBridge : IDisposable
             // A missing payload becomes default(JsonElement), whose ValueKind is Undefined.
             var payload = root.TryGetProperty("payload", out var payloadEl) ? payloadEl.Clone() : default;
             var result = await DispatchAsync(action, payload);
-            Reply(id, true, result);
+            Reply(id, true, result, null);
         }
         catch (Exception ex)
         {
@@ -253,7 +253,7 @@ public sealed partial class WebAppBridge : IDisposable
                     await SyncEntitlementsToGtaAsync();
                     await SyncLiveHudToGtaAsync();
                 }
-                return await BuildInitialStateAsync();
+                return await BuildStateAsync();
             case "app.status": return await BuildStatusAsync();
             case "app.restart": RestartApp(); return new { restarting = true };
             case "app.openLogs": OpenFolder(_services.Paths.Logs); return new { ok = true };
@@ -270,7 +270,7 @@ public sealed partial class WebAppBridge : IDisposable
                     throw new InvalidOperationException("O link externo não é HTTPS válido.");
                 OpenUrl(externalUri.ToString());
                 return new { ok = true };
-            case "updates.check": return await CheckUpdatesAsync(userInitiated: true);
+            case "updates.check": return await CheckUpdatesAsync(force: true);
             case "updates.install": return InstallUpdate();
             case "app.openData": OpenFolder(_services.Paths.Root); return new { ok = true };
             case "window.minimize": _window.WindowState = System.Windows.WindowState.Minimized; return null;
@@ -286,7 +286,7 @@ public sealed partial class WebAppBridge : IDisposable
             case "auth.googlePoll": return await PollGoogleLoginAsync(payload);
             // Session refresh must succeed before entitlements and skins are re-synced to the
             // game. Otherwise an error is raised and nothing is pushed.
-            case "auth.refresh": EnsureAuthorized(); if (!await _services.Auth.EnsureValidSessionAsync(_services.DeviceId, default)) throw new UnauthorizedAccessException("Não foi possível atualizar a licença. Verifique a conexão e tente novamente."); await SyncEntitlementsToGtaAsync(); await SyncSkinsToGtaAsync(); return await BuildInitialStateAsync();
+            case "auth.refresh": EnsureAuthorized(); if (!await _services.Auth.EnsureValidSessionAsync(_services.DeviceId, default)) throw new UnauthorizedAccessException("Não foi possível atualizar a licença. Verifique a conexão e tente novamente."); await SyncEntitlementsToGtaAsync(); await SyncSkinsToGtaAsync(); return await BuildStateAsync();
             // Logout restarts the app rather than resetting state in place.
             case "auth.logout": await _services.Auth.LogoutAsync(); RestartApp(); return new { restarting = true };
             case "live.connect": return await LiveConnectAsync(payload);
@@ -309,7 +309,7 @@ public sealed partial class WebAppBridge : IDisposable
             case "rules.save": return await SaveRuleAsync(payload);
             case "rules.delete": return await DeleteRuleAsync(GetString(payload, "id"));
             case "rules.duplicate": return await DuplicateRuleAsync(GetString(payload, "id"));
-            case "rules.move": return await MoveRuleAsync(GetString(payload, "id"), GetInt(payload, "delta"));
+            case "rules.move": return await MoveRuleAsync(GetString(payload, "id"), GetInt(payload, "delta", 0));
             case "rules.reorder": return await ReorderRulesAsync(payload);
             case "rules.test": return await TestRuleAsync(GetString(payload, "id"));
             case "rules.create": return NewRuleDto();
@@ -434,7 +434,7 @@ public sealed partial class WebAppBridge : IDisposable
         if (!result.Ok) throw new InvalidOperationException(result.Error ?? "Login recusado.");
         await _services.StartAuthorizedAsync();
         await SyncSkinsToGtaAsync();
-        return await BuildInitialStateAsync();
+        return await BuildStateAsync();
     }
 
     private async Task<object> RegisterAsync(JsonElement payload)
@@ -457,7 +457,7 @@ public sealed partial class WebAppBridge : IDisposable
         if (!login.Ok) throw new InvalidOperationException("A conta foi criada, mas o login automático não terminou. Entre com seu e-mail e senha.");
         await _services.StartAuthorizedAsync();
         await SyncSkinsToGtaAsync();
-        return await BuildInitialStateAsync();
+        return await BuildStateAsync();
     }
 
     private async Task<object> StartGoogleLoginAsync()
@@ -488,7 +488,7 @@ public sealed partial class WebAppBridge : IDisposable
         {
             await _services.StartAuthorizedAsync();
             await SyncSkinsToGtaAsync();
-            return new { status = "approved", state = await BuildInitialStateAsync() };
+            return new { status = "approved", state = await BuildStateAsync() };
         }
 
         // "pending" and "authorizing" are normal in-progress results, and the interface keeps
