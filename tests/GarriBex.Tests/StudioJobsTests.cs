@@ -56,7 +56,7 @@ public sealed class StudioJobsTests : IDisposable
     public async Task Refused_login_opens_no_session_and_keeps_rules_closed()
     {
         using var http = Api.Client(r => r.RequestUri!.AbsolutePath == "/api/v1/auth/login.php"
-            ? Api.Json(new { success = false, message = "Senha incorreta." }, HttpStatusCode.Unauthorized)
+            ? Api.Json(new { success = false, message = "Senha incorreta.", accessToken = "not-a-session" }, HttpStatusCode.Unauthorized)
             : new HttpResponseMessage(HttpStatusCode.NotFound));
         var auth = new AuthApiClient(http, new WindowsCredentialVault("GarriBexStudio/Test"), "http://127.0.0.1:9");
 
