@@ -55,31 +55,6 @@ internal sealed class FakeMod : IDisposable
 public class InfrastructureTests
 {
     [Fact]
-    public async Task Bridge_handshake_rekeys_a_stale_token_and_answers_actions()
-    {
-        using var scratch = new Scratch();
-        var identity = new BridgeIdentity(scratch.Paths);
-        var port = Scratch.FreePort();
-        await using var bridge = new GameBridgeServer("127.0.0.1", port, identity);
-        await bridge.StartAsync();
-
-        using (var stale = await FakeMod.ConnectAsync(port, new string('0', 64)))
-        {
-            var rekey = await stale.ReadAsync();
-            Assert.Equal("REKEY", rekey.GetProperty("type").GetString());
-            Assert.Equal(identity.Token, rekey.GetProperty("token").GetString());
-        }
-
-        using var mod = await FakeMod.ConnectAsync(port, identity.Token);
-        Assert.Equal("READY", (await mod.ReadAsync()).GetProperty("type").GetString());
-        var pending = bridge.SendActionAsync(new GameActionMessage { Action = "vehicle.spawn" });
-        var action = await mod.ReadAsync();
-        Assert.Equal("ACTION", action.GetProperty("type").GetString());
-        await mod.SendAsync(new { type = "ACTION_RESULT", requestId = action.GetProperty("requestId").GetString(), success = true });
-        Assert.True((await pending).Success);
-    }
-
-    [Fact]
     public async Task Overlay_serves_its_page_and_a_state_with_events_and_rule_executions()
     {
         using var scratch = new Scratch();
@@ -97,6 +72,13 @@ public class InfrastructureTests
         Assert.Equal("Gift", root.GetProperty("lastEvent").GetProperty("type").GetString());
         Assert.Equal(5, root.GetProperty("giftCoins").GetInt64());
         Assert.Equal("Panto", root.GetProperty("actionFeed")[0].GetProperty("action").GetString());
+
+        // The viewer count survives a subscribe; a room update of 0 viewers still sets 0.
+        overlay.AddLiveEvent(new LiveEvent { Type = LiveEventType.ViewerCount, ViewerCount = 42 });
+        overlay.AddLiveEvent(new LiveEvent { Type = LiveEventType.Subscribe, User = gift.User });
+        Assert.Equal(42, overlay.State.Viewers);
+        overlay.AddLiveEvent(new LiveEvent { Type = LiveEventType.ViewerCount });
+        Assert.Equal(0, overlay.State.Viewers);
     }
 
     [Fact]

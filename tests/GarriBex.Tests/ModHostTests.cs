@@ -99,7 +99,7 @@ public sealed class ModHostTests : IDisposable
     });
 
     [Fact]
-    public async Task Mod_reads_the_runtime_ini_waits_for_the_studio_connects_and_is_rekeyed_from_a_stale_token()
+    public async Task Mod_reads_the_runtime_ini_waits_for_the_studio_connects_takes_the_first_lease_and_is_rekeyed_from_a_stale_token()
     {
         var identity = new BridgeIdentity(_studio.Paths);
 
@@ -110,9 +110,14 @@ public sealed class ModHostTests : IDisposable
             await Until(() => host.Printed("[host] script GarriBex started"), "the mod is loaded", host);
             await Task.Delay(2500);
             await using var bridge = new GameBridgeServer("127.0.0.1", port, identity);
+            // As WebAppBridge does: the lease goes out the moment the mod connects, and the mod takes it.
+            Task<GameActionResult>? lease = null;
+            bridge.ConnectionChanged += connected => { if (connected) lease = GrantLease(bridge); };
             await bridge.StartAsync();
             await Until(() => bridge.IsConnected, "the mod is connected", host);
             Assert.True((await Act(bridge, "system.ping")).Success);
+            var leased = await lease!;
+            Assert.True(leased.Success, leased.Error);
         }
 
         // A runtime ini with another studio's token: REKEY, the mod saves the new token and says HELLO again.

@@ -447,15 +447,14 @@ public sealed partial class WebAppBridge : IDisposable
         }
 
         // Each unsubscribe and monitor disposal is wrapped on its own so one failure during window
-        // shutdown does not skip the remaining cleanup steps; the dispatch gate is disposed last,
-        // outside any catch.
+        // shutdown does not skip the remaining cleanup steps. The dispatch gate is not disposed: a
+        // command that closed the window still releases it when its dispatch ends.
         try { _web.WebMessageReceived -= OnWebMessageReceived; } catch { /* window closing */ }
         try { _services.Bridge.ConnectionChanged -= OnBridgeConnectionChanged; } catch { /* window closing */ }
         try { _services.EntitlementsChanged -= OnEntitlementsChanged; } catch { /* window closing */ }
         try { _services.LicenseVerified -= OnLicenseVerified; } catch { /* window closing */ }
         try { _skinDlcMonitor.Dispose(); } catch { /* window closing */ }
         try { _gtaEntitlementLeaseMonitor.Dispose(); } catch { /* window closing */ }
-        _dispatchGate.Dispose();
     }
 
     private static readonly HttpClient CatalogHttp = CreateCatalogHttpClient();

@@ -157,6 +157,7 @@ public sealed partial class WebAppBridge
             RuleTriggerType.Subscribe => new LiveEvent { Type = LiveEventType.Subscribe, User = user },
             RuleTriggerType.Share => new LiveEvent { Type = LiveEventType.Share, User = user },
             RuleTriggerType.ControlPanelEvent => new LiveEvent { Type = LiveEventType.EmbeddedUiEvent, RawType = rule.Id, User = user },
+            RuleTriggerType.Timer => new LiveEvent { Type = LiveEventType.Timer, RawType = rule.Id, User = user },
             RuleTriggerType.CoinRange => new LiveEvent { Type = LiveEventType.Gift, User = user, Gift = new LiveGift { Id = "test-coin", Name = "Presente teste", Coins = Math.Max(1, rule.CoinMin), Amount = 1, DeltaAmount = 1 } },
             _ => new LiveEvent
             {

@@ -206,11 +206,11 @@ public sealed class GameBridgeServer : IAsyncDisposable
             return;
         }
 
+        await writer.WriteLineAsync(JsonSerializer.Serialize(new { type = "READY", protocolVersion = ProtocolVersion, transport = "tcp-loopback", endpoint = Endpoint }, JsonOptions));
         _writer = writer;
         SetConnected(true);
         StartError = null;
         LastHandshakeError = null;
-        await writer.WriteLineAsync(JsonSerializer.Serialize(new { type = "READY", protocolVersion = ProtocolVersion, transport = "tcp-loopback", endpoint = Endpoint }, JsonOptions));
 
         string? line;
         while (!ct.IsCancellationRequested && client.Connected && (line = await reader.ReadLineAsync(ct)) is not null)

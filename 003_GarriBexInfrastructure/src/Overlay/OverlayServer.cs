@@ -179,9 +179,9 @@ public sealed class OverlayServer : IAsyncDisposable
             string key = string.IsNullOrWhiteSpace(evt.User.Id) ? evt.User.UniqueId : evt.User.Id;
             if (!string.IsNullOrWhiteSpace(key))
                 _recentViewers[key] = new OverlayViewer { Id = key, Username = evt.User.UniqueId, Nickname = evt.User.Nickname, AvatarUrl = evt.User.AvatarUrl, LastInteraction = evt.Type.ToString(), LastSeenAt = evt.Timestamp };
-            // A Subscribe event overwrites the viewer count even when it carries 0. Other events
+            // A ViewerCount event overwrites the viewer count even when it carries 0. Other events
             // only update it when they report a positive count.
-            if (evt.Type == LiveEventType.Subscribe || evt.ViewerCount > 0) State.Viewers = Math.Max(0, evt.ViewerCount);
+            if (evt.Type == LiveEventType.ViewerCount || evt.ViewerCount > 0) State.Viewers = Math.Max(0, evt.ViewerCount);
             if (evt.Type == LiveEventType.Like || evt.Likes > 0)
             {
                 // A Like-type event with zero or negative Likes adds nothing. Any event type with
