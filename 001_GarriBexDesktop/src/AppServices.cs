@@ -119,8 +119,7 @@ public sealed class AppServices : IAsyncDisposable
                 : action.Action == "player.weapon.give" ? "weapon"
                 : (action.Action.StartsWith("npc.") || action.Action == "player.model.set") ? "model"
                 : string.Empty;
-            // The fuller mapping of WebAppBridge (npc, mode and ramp actions included) decides the category.
-            return Catalog.ResolveCachedImageUrl(Web.WebAppBridge.CatalogKindForAction(action.Action), action.Item);
+            return Catalog.ResolveCachedImageUrl(category, action.Item);
         };
         EntitlementsChanged += Overlay.NotifyPolicyChanged;
         Audio = new ActionAudioPlayer();

@@ -1,3 +1,4 @@
+// Part of the stand-in for the TikTokLiveSharp library (see TikTokLiveClient.cs): the client settings its callers set.
 namespace TikTokLiveSharp.Client.Config;
 
 /// <summary>Settings for <see cref="TikTokLiveSharp.Client.TikTokLiveClient"/>.</summary>

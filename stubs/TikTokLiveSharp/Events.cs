@@ -1,3 +1,4 @@
+// Part of the stand-in for the TikTokLiveSharp library (see TikTokLiveClient.cs): the event types the local feed raises.
 namespace TikTokLiveSharp.Events;
 
 /// <summary>A viewer, as carried by the "user" object of a feed line.</summary>
@@ -10,8 +11,6 @@ public sealed class User
     public bool IsFollower { get; init; }
     public bool IsFriend { get; init; }
     public bool IsSubscriber { get; init; }
-
-    public override string ToString() => "@" + (UniqueId ?? UserId ?? "?");
 }
 
 /// <summary>A gift type, as carried by the "gift" object of a feed line.</summary>
@@ -21,8 +20,6 @@ public sealed class Gift
     public string? Name { get; init; }
     public int DiamondCount { get; init; }
     public string? ImageUrl { get; init; }
-
-    public override string ToString() => Name ?? Id ?? "?";
 }
 
 /// <summary>A chat comment ("chat" line).</summary>

@@ -1,3 +1,4 @@
+// Part of the stand-in for the TikTokLiveSharp library (see TikTokLiveClient.cs): reads the local feed's JSON lines.
 using System.Globalization;
 using System.Text.Json;
 using TikTokLiveSharp.Events;

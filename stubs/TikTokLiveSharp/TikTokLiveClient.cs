@@ -1,8 +1,8 @@
 // Stand-in for the TikTokLiveSharp library, written for this project from its callers
 // (GarriBex.Infrastructure's TikTokLiveService and TikTokConnectionPolicy). No package registry
 // serves the real library. This client does not talk to TikTok's servers: it reads events from a
-// local feed, a TCP server on a loopback address named by the TIKTOKLIVE_FEED environment
-// variable (host:port), which sends one JSON object per line.
+// local feed, a TCP server named by the TIKTOKLIVE_FEED environment variable (host:port), which
+// sends one JSON object per line.
 //
 // Protocol:
 //   1. The client connects and sends the host id (the @user, without '@') as one line.
@@ -26,13 +26,12 @@
 //      RunAsync returns. Cancelling the token passed to RunAsync ends it with
 //      OperationCanceledException.
 //
-// Failures before the connection is confirmed (TIKTOKLIVE_FEED unset or not a loopback host:port,
+// Failures before the connection is confirmed (TIKTOKLIVE_FEED unset or not a host:port,
 // connection refused, feed closed without answering, connection lost later) throw
 // HttpRequestException; a first line that is not JSON throws InvalidDataException. Their messages
 // never include the host id or port, since TikTokConnectionPolicy reads "429"/"rate" in a message
 // as throttling.
 using System.Diagnostics;
-using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
@@ -48,7 +47,7 @@ public delegate void TikTokEventHandler<in TEventArgs>(TikTokLiveClient sender, 
 /// <summary>Connects to one host's LIVE (through the local feed) and raises its events.</summary>
 public sealed class TikTokLiveClient
 {
-    /// <summary>Environment variable naming the feed as host:port (loopback only).</summary>
+    /// <summary>Environment variable naming the feed as host:port.</summary>
     public const string FeedVariable = "TIKTOKLIVE_FEED";
 
     private const float DefaultTimeoutSeconds = 10f;
@@ -72,9 +71,6 @@ public sealed class TikTokLiveClient
 
     /// <summary>The room id given to the constructor, or the one the feed's "live" answer named; empty when unknown.</summary>
     public string RoomID { get; private set; }
-
-    /// <summary>True between OnConnected(true) and OnDisconnected.</summary>
-    public bool Connected { get; private set; }
 
     /// <summary>
     /// Gifts known so far (from "gifts" lines and from gifts sent), keyed by id, or by name when
@@ -170,14 +166,12 @@ public sealed class TikTokLiveClient
             if (IsType(firstType, "offline"))
             {
                 first.Dispose();
-                throw new LiveNotFoundException(
-                    "LiveStream for HostID could not be found. Is the Host online? (@" + HostId + ")");
+                throw new LiveNotFoundException("LiveStream for HostID could not be found");
             }
 
             // A "live" answer may name the room; it is known before OnConnected is raised.
             if (IsType(firstType, "live") && FeedJson.Str(first.RootElement, "roomId") is { Length: > 0 } roomId)
                 RoomID = roomId;
-            Connected = true;
             try
             {
                 Raise(OnConnected, true);
@@ -210,7 +204,6 @@ public sealed class TikTokLiveClient
             }
             finally
             {
-                Connected = false;
                 Raise(OnDisconnected, true);
             }
         }
@@ -311,7 +304,7 @@ public sealed class TikTokLiveClient
     private static bool IsType(string type, string expected) =>
         string.Equals(type, expected, StringComparison.OrdinalIgnoreCase);
 
-    /// <summary>Reads TIKTOKLIVE_FEED as host:port or [v6]:port; the host must be loopback.</summary>
+    /// <summary>Reads TIKTOKLIVE_FEED as host:port or [v6]:port.</summary>
     private static (string Host, int Port) ReadFeedAddress()
     {
         var value = Environment.GetEnvironmentVariable(FeedVariable)?.Trim();
@@ -336,10 +329,6 @@ public sealed class TikTokLiveClient
         if (!int.TryParse(portText, System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var port) ||
             port is < 1 or > 65535 || host.Length == 0)
             throw new HttpRequestException(FeedVariable + " must be host:port, for example 127.0.0.1:40000.");
-        var loopback = host.Equals("localhost", StringComparison.OrdinalIgnoreCase) ||
-                       (IPAddress.TryParse(host, out var address) && IPAddress.IsLoopback(address));
-        if (!loopback)
-            throw new HttpRequestException(FeedVariable + " must name a loopback host (localhost, 127.0.0.1 or ::1).");
         return (host, port);
     }
 }

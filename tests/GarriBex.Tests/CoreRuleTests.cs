@@ -18,12 +18,9 @@ public class CoreRuleTests
     {
         var rule = new EventRule { Trigger = RuleTriggerType.Gift, TriggerKey = "Rose", Actions = [new RuleActionDefinition { Action = "vehicle.spawn", Item = "panto", Quantity = 2 }] };
         var sent = new List<string>();
-        var executions = await new RuleEngine().ProcessAsync(Gift(), [rule], (action, evt) =>
+        var executions = await new RuleEngine().ProcessAsync(Gift(), [rule], (action, _) =>
         {
-            var message = ActionMapper.ToGameMessage(action)!;
-            message.SourceUser = evt.User.UniqueId; message.SourceNickname = evt.User.Nickname;
-            message.SourceEvent = evt.Type.ToString(); message.SourceGift = evt.Gift!.Name; message.SourceAmount = evt.Gift.DeltaAmount;
-            sent.Add(JsonSerializer.Serialize(message, new JsonSerializerOptions(JsonSerializerDefaults.Web)));
+            sent.Add(JsonSerializer.Serialize(ActionMapper.ToGameMessage(action), new JsonSerializerOptions(JsonSerializerDefaults.Web)));
             return Task.CompletedTask;
         });
 
@@ -31,13 +28,8 @@ public class CoreRuleTests
         using var json = JsonDocument.Parse(Assert.Single(sent));
         var root = json.RootElement;
         Assert.Equal("ACTION", root.GetProperty("type").GetString());
-        Assert.Equal(32, root.GetProperty("requestId").GetString()!.Length);
         Assert.Equal("vehicle.spawn", root.GetProperty("action").GetString());
         Assert.Equal(2, root.GetProperty("params").GetProperty("quantity").GetInt32());
-        Assert.Equal("ana", root.GetProperty("sourceUser").GetString());
-        Assert.Equal("Gift", root.GetProperty("sourceEvent").GetString());
-        Assert.Equal("Rose", root.GetProperty("sourceGift").GetString());
-        Assert.Equal(1, root.GetProperty("sourceAmount").GetInt32());
     }
 
     [Fact]

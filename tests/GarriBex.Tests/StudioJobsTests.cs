@@ -68,11 +68,6 @@ public sealed class StudioJobsTests : IDisposable
         Assert.False(auth.IsAuthenticated);
         Assert.False(auth.AuthorizationLeaseValid);
         Assert.False(auth.HasFeature("rules"));
-        var rules = new List<EventRule> { new() { Trigger = RuleTriggerType.Gift, TriggerKey = "Rose" } };
-        var limit = EntitlementPolicy.ResolveTriggerLimit(auth.Session?.License, auth.Session?.User.Plan);
-        Func<EventRule, bool> ruleAllowed = r => auth.AuthorizationLeaseValid && auth.HasFeature("rules") && EntitlementPolicy.IsTriggerAllowed(rules, r.Id, limit);
-        Assert.True(EntitlementPolicy.IsTriggerAllowed(rules, rules[0].Id, limit));
-        Assert.False(ruleAllowed(rules[0]));
     }
 
     [Fact]

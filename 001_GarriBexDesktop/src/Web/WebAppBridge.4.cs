@@ -1,7 +1,6 @@
 using System.Linq;
 using System.Text.Json;
 using GarriBex.Core.Models;
-using GarriBex.Core.Models;
 using GarriBex.Core.Services;
 using GarriBex.Infrastructure;
 using GarriBex.Protocol;
@@ -175,7 +174,7 @@ public sealed partial class WebAppBridge : IDisposable
                 spawnAngleVarianceDegrees = a.SpawnAngleVarianceDegrees,
                 spawnLongitudinalJitterMeters = a.SpawnLongitudinalJitterMeters,
                 spawnLateralJitterMeters = a.SpawnLateralJitterMeters,
-                actionKindLabel = a.ActionKindLabel,
+                actionKindLabel = ActionKindLabel(a.Action),
                 actionPreview = ActionPreview(a, previewMap)
             }).ToArray()
         }).Cast<object>().ToArray();

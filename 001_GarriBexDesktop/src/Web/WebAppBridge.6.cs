@@ -317,7 +317,7 @@ public sealed partial class WebAppBridge : IDisposable
     /// case-sensitive while the rest ignore case. An empty result means the action has no catalog
     /// image.
     /// </summary>
-    internal static string CatalogKindForAction(string action)
+    private static string CatalogKindForAction(string action)
     {
         if (action == "npc.spawn" || action == "npc.rampRunner") return "model";
         if (action == "ramp.spawnTemporary" || action == "ramp.obstacle.spawn") return "prop";

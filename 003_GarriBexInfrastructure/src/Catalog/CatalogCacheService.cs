@@ -16,11 +16,6 @@ public sealed class CatalogCacheService
 {
     public const string LocalImageOrigin = "https://catalog.garribex.local";
     private const string CatalogPath = "/api/v1/catalog.php";
-    private const int MaxRemoteItems = 20000;
-    private const int MaxImageCandidates = 8;
-    private const long MaxSnapshotBytes = 32L * 1024 * 1024;
-    private const int MaxImageBytes = 5 * 1024 * 1024;
-    private const int MinImageBytes = 128;
 
     // Same order the desktop bridge checks, so a thumbnail it wrote is found here too.
     private static readonly string[] ImageExtensions = [".webp", ".png", ".jpg", ".jpeg"];
@@ -205,8 +200,6 @@ public sealed class CatalogCacheService
         using var response = await _http.GetAsync(endpoint, HttpCompletionOption.ResponseHeadersRead, timeout.Token);
         if (!response.IsSuccessStatusCode)
             throw new HttpRequestException($"Catálogo HTTP {(int)response.StatusCode}.");
-        if (response.Content.Headers.ContentLength is > MaxSnapshotBytes)
-            throw new InvalidDataException("Catálogo remoto grande demais.");
         await using var stream = await response.Content.ReadAsStreamAsync(timeout.Token);
         var payload = await JsonSerializer.DeserializeAsync<CatalogSnapshot>(stream, Json, timeout.Token)
             ?? throw new InvalidDataException("Catálogo remoto vazio.");
@@ -225,7 +218,6 @@ public sealed class CatalogCacheService
     {
         var items = (source.Items ?? [])
             .Where(x => x is not null)
-            .Take(MaxRemoteItems)
             .Select(x => new CatalogSourceItem
             {
                 Kind = x.Kind ?? "",
@@ -234,7 +226,7 @@ public sealed class CatalogCacheService
                 Category = x.Category ?? "",
                 Description = x.Description ?? "",
                 ExternalUrl = IsWebUrl(x.ExternalUrl) ? x.ExternalUrl.Trim() : "",
-                ImageCandidates = (x.ImageCandidates ?? []).Where(IsWebUrl).Take(MaxImageCandidates).ToList(),
+                ImageCandidates = (x.ImageCandidates ?? []).Where(IsWebUrl).ToList(),
                 // A missing "source" deserializes as the class default "builtin".
                 Source = string.IsNullOrWhiteSpace(x.Source) || x.Source.Equals("builtin", StringComparison.OrdinalIgnoreCase) ? "api" : x.Source
             });
@@ -297,8 +289,8 @@ public sealed class CatalogCacheService
     }
 
     /// <summary>
-    /// Stores one image as CatalogImages/&lt;kind&gt;/&lt;key&gt;.&lt;ext&gt;. The extension comes
-    /// from the file's own signature (PNG, JPEG or WebP), not from the server's content type.
+    /// Stores one image as CatalogImages/&lt;kind&gt;/&lt;key&gt;.&lt;ext&gt;, the extension taken from
+    /// the content type as the desktop bridge does for its thumbnails.
     /// </summary>
     private async Task DownloadImageAsync(string kind, string key, string url, CancellationToken ct)
     {
@@ -306,25 +298,17 @@ public sealed class CatalogCacheService
         Directory.CreateDirectory(folder);
         using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
         timeout.CancelAfter(TimeSpan.FromSeconds(15));
-        using var response = await _http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, timeout.Token);
+        using var response = await _http.GetAsync(url, timeout.Token);
         if (!response.IsSuccessStatusCode)
             throw new HttpRequestException($"Imagem HTTP {(int)response.StatusCode}.");
-        if (response.Content.Headers.ContentLength is > MaxImageBytes)
-            throw new InvalidDataException("Imagem acima de 5 MB.");
-
-        await using var input = await response.Content.ReadAsStreamAsync(timeout.Token);
-        using var body = new MemoryStream();
-        var buffer = new byte[81920];
-        int read;
-        while ((read = await input.ReadAsync(buffer, timeout.Token)) > 0)
+        var extension = response.Content.Headers.ContentType?.MediaType?.ToLowerInvariant() switch
         {
-            // Counted as read, since the declared length may be missing or wrong.
-            if (body.Length + read > MaxImageBytes) throw new InvalidDataException("Imagem acima de 5 MB.");
-            body.Write(buffer, 0, read);
-        }
-        var bytes = body.ToArray();
-        if (bytes.Length < MinImageBytes) throw new InvalidDataException("Imagem vazia ou inválida.");
-        var extension = ImageExtension(bytes) ?? throw new InvalidDataException("Formato de imagem não suportado.");
+            "image/webp" => ".webp",
+            "image/png" => ".png",
+            "image/jpeg" => ".jpg",
+            _ => throw new InvalidDataException("Formato de imagem não suportado.")
+        };
+        var bytes = await response.Content.ReadAsByteArrayAsync(timeout.Token);
 
         var temp = Path.Combine(folder, "." + key + "." + Guid.NewGuid().ToString("N") + ".tmp");
         try
@@ -336,14 +320,6 @@ public sealed class CatalogCacheService
         {
             try { if (File.Exists(temp)) File.Delete(temp); } catch { }
         }
-    }
-
-    private static string? ImageExtension(byte[] data)
-    {
-        if (data.Length >= 8 && data[0] == 0x89 && data[1] == 0x50 && data[2] == 0x4E && data[3] == 0x47) return ".png";
-        if (data.Length >= 3 && data[0] == 0xFF && data[1] == 0xD8 && data[2] == 0xFF) return ".jpg";
-        if (data.Length >= 12 && data.AsSpan(0, 4).SequenceEqual("RIFF"u8) && data.AsSpan(8, 4).SequenceEqual("WEBP"u8)) return ".webp";
-        return null;
     }
 
     private string CachedImageUrl(string kind, string key)

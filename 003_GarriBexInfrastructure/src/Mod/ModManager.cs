@@ -22,8 +22,6 @@ public sealed class ModManager
 {
     private const string ModAssembly = "GarriBex.dll";
     private const string ConfigFileName = "GarriBex.config.ini";
-    private const string ManifestFileName = "GarriBex.install.json";
-    private const string BackupSuffix = ".garribex-backup";
     /// <summary>
     /// The mod's own layout version (GarriBex.16.cs writes 19). Anything lower makes the mod's
     /// LoadConfig run its upgrade steps, which overwrite the values written here.
@@ -44,7 +42,7 @@ public sealed class ModManager
 
     private readonly BridgeIdentity _identity; private readonly string _host; private readonly int _port; private readonly AppPaths _paths;
     private readonly SemaphoreSlim _gate = new(1, 1);
-    private readonly JsonSerializerOptions _json = new(JsonSerializerDefaults.Web) { WriteIndented = true };
+    private readonly JsonSerializerOptions _json = new(JsonSerializerDefaults.Web);
 
     public ModManager(BridgeIdentity identity, string host, int port, AppPaths paths)
     {
@@ -123,8 +121,7 @@ public sealed class ModManager
     public Task<ModStatus> InstallAsync(string gtaPath, RampSettings settings, CancellationToken ct = default) => InstallCoreAsync(gtaPath, settings, false, ct);
 
     /// <summary>
-    /// Installs again over the existing files; files of an older install that are no longer
-    /// shipped are removed on the way.
+    /// Installs again over the existing files.
     /// </summary>
     public Task<ModStatus> RepairAsync(string gtaPath, RampSettings settings, CancellationToken ct = default) => InstallCoreAsync(gtaPath, settings, true, ct);
 
@@ -136,18 +133,12 @@ public sealed class ModManager
         await _gate.WaitAsync(ct);
         try
         {
-            var manifest = await LoadManifestAsync(scripts, ct);
-            // Without a manifest (an install made by hand or by an older studio) the shipped file
-            // names plus the base config are what GarriBex would have placed.
-            var files = manifest?.Files ?? ShippedFiles().Select(x => x.Relative).Append(ConfigFileName).ToList();
-            foreach (var relative in files.Distinct(StringComparer.OrdinalIgnoreCase))
+            // The shipped files plus the base config are what GarriBex placed.
+            foreach (var relative in ShippedFiles().Select(x => x.Relative).Append(ConfigFileName))
             {
-                string target = ResolveInside(scripts, relative);
+                string target = Path.Combine(scripts, relative);
                 if (File.Exists(target)) { File.Delete(target); removed++; }
-                RestoreBackup(target, manifest);
             }
-            string manifestPath = Path.Combine(scripts, ManifestFileName);
-            if (File.Exists(manifestPath)) File.Delete(manifestPath);
         }
         finally { _gate.Release(); }
 
@@ -206,32 +197,13 @@ public sealed class ModManager
         await _gate.WaitAsync(ct);
         try
         {
-            Directory.CreateDirectory(scripts);
-            var previous = await LoadManifestAsync(scripts, ct) ?? new InstallManifest();
-            var manifest = new InstallManifest { InstalledAt = DateTimeOffset.UtcNow };
             foreach (var (source, relative) in shipped)
             {
-                string target = ResolveInside(scripts, relative);
+                string target = Path.Combine(scripts, relative);
                 Directory.CreateDirectory(Path.GetDirectoryName(target)!);
-                // A file GarriBex did not place is set aside once and put back on uninstall. Files
-                // named GarriBex* are the mod's own (an older manual install), so they are simply
-                // replaced.
-                bool ours = previous.Files.Contains(relative, StringComparer.OrdinalIgnoreCase) || Path.GetFileName(relative).StartsWith("GarriBex", StringComparison.OrdinalIgnoreCase);
-                if (File.Exists(target) && !ours) { File.Move(target, target + BackupSuffix, true); manifest.Backups.Add(relative); }
                 File.Copy(source, target, true);
-                manifest.Files.Add(relative);
             }
-            // Backups taken by an earlier install stay recorded while their file is still shipped.
-            manifest.Backups.AddRange(previous.Backups.Where(b => manifest.Files.Contains(b, StringComparer.OrdinalIgnoreCase) && !manifest.Backups.Contains(b, StringComparer.OrdinalIgnoreCase)));
-            foreach (var stale in previous.Files.Where(f => !manifest.Files.Contains(f, StringComparer.OrdinalIgnoreCase) && !f.Equals(ConfigFileName, StringComparison.OrdinalIgnoreCase)))
-            {
-                string target = ResolveInside(scripts, stale);
-                try { if (File.Exists(target)) File.Delete(target); RestoreBackup(target, previous); } catch (Exception ex) { AppLogger.Warning("Mod", $"Não foi possível remover o arquivo antigo {stale}: {ex.Message}"); }
-            }
-
             await WriteTextAtomicAsync(Path.Combine(scripts, ConfigFileName), BuildBaseConfig(settings), ct);
-            if (!manifest.Files.Contains(ConfigFileName, StringComparer.OrdinalIgnoreCase)) manifest.Files.Add(ConfigFileName);
-            await WriteTextAtomicAsync(Path.Combine(scripts, ManifestFileName), JsonSerializer.Serialize(manifest, _json), ct);
             await WriteRuntimeConfigUnsafeAsync(settings, null, ct);
         }
         finally { _gate.Release(); }
@@ -261,39 +233,6 @@ public sealed class ModManager
             if (HostFiles.Contains(Path.GetFileName(file))) continue;
             yield return (file, Path.GetRelativePath(SourceDirectory, file));
         }
-    }
-
-    /// <summary>
-    /// Manifest entries come from a file in the game folder, so a relative path that would leave
-    /// the scripts folder (for example ..\GTA5.exe) is rejected.
-    /// </summary>
-    private static string ResolveInside(string scripts, string relative)
-    {
-        string root = Path.GetFullPath(scripts).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
-        string full = Path.GetFullPath(Path.Combine(root, relative));
-        if (!full.StartsWith(root, StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException("Caminho inválido no manifesto do GarriBex: " + relative);
-        return full;
-    }
-
-    private static void RestoreBackup(string target, InstallManifest? manifest)
-    {
-        string backup = target + BackupSuffix;
-        if (manifest is null || !File.Exists(backup)) return;
-        File.Move(backup, target, true);
-    }
-
-    private async Task<InstallManifest?> LoadManifestAsync(string scripts, CancellationToken ct)
-    {
-        string path = Path.Combine(scripts, ManifestFileName);
-        if (!File.Exists(path)) return null;
-        try
-        {
-            var m = JsonSerializer.Deserialize<InstallManifest>(await File.ReadAllTextAsync(path, ct), _json);
-            if (m is null) return null;
-            m.Files ??= new(); m.Backups ??= new();
-            return m;
-        }
-        catch (Exception ex) { AppLogger.Warning("Mod", "Manifesto de instalação ilegível: " + ex.Message); return null; }
     }
 
     private async Task<CustomSkinRegistry> LoadSkinRegistryAsync(CancellationToken ct)
@@ -651,19 +590,5 @@ public sealed class ModManager
             return SHA256.HashData(sa).AsSpan().SequenceEqual(SHA256.HashData(sb));
         }
         catch { return false; }
-    }
-
-    private sealed class InstallManifest
-    {
-        public DateTimeOffset InstalledAt { get; set; }
-        /// <summary>
-        /// Paths relative to the scripts folder of every file the install placed, the base config
-        /// included.
-        /// </summary>
-        public List<string> Files { get; set; } = new();
-        /// <summary>
-        /// Files that were there before GarriBex and were set aside with the backup suffix.
-        /// </summary>
-        public List<string> Backups { get; set; } = new();
     }
 }

@@ -315,8 +315,8 @@ public sealed class GarriBexRuntime : IAsyncDisposable
             });
         }
 
-        // End and disconnect events close the session and skip rule matching; ViewerSync and
-        // LiveConnected only refresh state.
+        // End and disconnect events close the session and skip rule matching; ViewerCount and
+        // Connected only refresh state.
         if (evt.Type is LiveEventType.Disconnected or LiveEventType.LiveEnded)
         {
             await FinalizeLiveSessionAsync();
@@ -436,7 +436,7 @@ public sealed class GarriBexRuntime : IAsyncDisposable
             Interlocked.Add(ref _sessionGiftItems, quantity);
             Interlocked.Add(ref _sessionGiftCoins, Math.Max(0, evt.Gift.Coins) * (long)quantity);
         }
-        // Events with no viewer count leave viewers unchanged, except ViewerSync, which may set it
+        // Events with no viewer count leave viewers unchanged, except ViewerCount, which may set it
         // to 0. The peak read/write pair is not atomic; concurrent updates can leave a lower peak.
         if (evt.ViewerCount > 0 || evt.Type == LiveEventType.ViewerCount)
         {
