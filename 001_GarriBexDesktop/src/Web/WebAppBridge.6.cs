@@ -345,7 +345,7 @@ public sealed partial class WebAppBridge : IDisposable
             : "";
 
     private static int GetInt(JsonElement payload, string name, int fallback)
-        => payload.ValueKind == JsonValueKind.Object && payload.TryGetProperty(name, out var value) && value.TryGetInt32(out var result)
+        => payload.ValueKind == JsonValueKind.Object && payload.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out var result)
             ? result
             : fallback;
 
