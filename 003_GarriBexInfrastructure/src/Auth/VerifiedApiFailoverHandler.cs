@@ -17,7 +17,10 @@ public sealed class VerifiedApiFailoverHandler : DelegatingHandler
     {
         _primary = new Uri(primaryOrigin.TrimEnd('/') + "/", UriKind.Absolute);
         _preview = ValidateOrigin(string.IsNullOrWhiteSpace(fallbackOrigin) ? PreviewOrigin : fallbackOrigin, new Uri(PreviewOrigin).IdnHost);
-        InnerHandler = new HttpClientHandler();
+        // Only connecting to a server is limited to 5 seconds, so a slow but healthy answer is not
+        // taken for a dead primary; the connect timeout is told apart from the caller cancelling
+        // by checking the caller's token in the catch filters.
+        InnerHandler = new SocketsHttpHandler { ConnectTimeout = TimeSpan.FromSeconds(5) };
     }
     private static Uri ValidateOrigin(string value, params string[] allowedHosts)
     {
@@ -39,13 +42,10 @@ public sealed class VerifiedApiFailoverHandler : DelegatingHandler
         // The request is cloned first so that the original, with its content still readable, can
         // be cloned again for the preview server if the primary fails.
         var primaryCopy=await CloneAsync(request,target,cancellationToken).ConfigureAwait(false);
-        // The 5-second limit is linked to the caller's token, so a timeout here is told apart from
-        // the caller cancelling by checking the caller's token in the catch filters.
-        using var connectTimeout=CancellationTokenSource.CreateLinkedTokenSource(cancellationToken); connectTimeout.CancelAfter(TimeSpan.FromSeconds(5));
         // A timeout or network error falls through to the preview server only if the health check
         // passes; otherwise the original error (or a new HttpRequestException for a timeout)
         // reaches the caller.
-        try{ using(primaryCopy) return await base.SendAsync(primaryCopy,connectTimeout.Token).ConfigureAwait(false); }
+        try{ using(primaryCopy) return await base.SendAsync(primaryCopy,cancellationToken).ConfigureAwait(false); }
         catch(HttpRequestException) when(!cancellationToken.IsCancellationRequested){ if(!await ValidatePreviewAsync(cancellationToken).ConfigureAwait(false))throw; }
         catch(TaskCanceledException) when(!cancellationToken.IsCancellationRequested){ if(!await ValidatePreviewAsync(cancellationToken).ConfigureAwait(false))throw new HttpRequestException("O servidor principal não respondeu e o endereço de demonstração não passou pela verificação."); }
         return await SendCopyAsync(request,OnOrigin(_preview,target),cancellationToken).ConfigureAwait(false);
