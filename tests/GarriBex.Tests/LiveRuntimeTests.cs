@@ -46,6 +46,9 @@ public class LiveRuntimeTests
             "{\"type\":\"gift\"," + Ana + ",\"gift\":{\"id\":\"5655\",\"name\":\"Rose\",\"diamondCount\":1},\"amount\":1,\"repeatEnd\":false}",
             "{\"type\":\"gift\"," + Ana + ",\"gift\":{\"id\":\"5655\",\"name\":\"Rose\",\"diamondCount\":1},\"amount\":3,\"repeatEnd\":false}",
             "{\"type\":\"gift\"," + Ana + ",\"gift\":{\"id\":\"5655\",\"name\":\"Rose\",\"diamondCount\":1},\"amount\":3,\"repeatEnd\":true}",
+            // Two single roses after the streak: each counts, though both carry the same total.
+            "{\"type\":\"gift\"," + Ana + ",\"gift\":{\"id\":\"5655\",\"name\":\"Rose\",\"diamondCount\":1},\"amount\":1,\"repeatEnd\":true}",
+            "{\"type\":\"gift\"," + Ana + ",\"gift\":{\"id\":\"5655\",\"name\":\"Rose\",\"diamondCount\":1},\"amount\":1,\"repeatEnd\":true}",
             "{\"type\":\"chat\"," + Ana + ",\"comment\":\"oi\"}");
         await using var live = new TikTokLiveService();
         var events = new List<LiveEvent>();
@@ -57,7 +60,7 @@ public class LiveRuntimeTests
         listener.Stop();
 
         var gifts = events.Where(e => e.Type == LiveEventType.Gift).ToList();
-        Assert.Equal([1, 2], gifts.Select(g => g.Gift!.DeltaAmount));
+        Assert.Equal([1, 2, 1, 1], gifts.Select(g => g.Gift!.DeltaAmount));
         Assert.All(gifts, g => Assert.Equal("ana", g.User.UniqueId));
         Assert.Equal("oi", events.Last().Comment);
     }

@@ -540,9 +540,10 @@ public sealed class TikTokLiveService:ILiveService,IAsyncDisposable
         // gap over 12s starts a new count, so the full amount is emitted.
         if(_giftStreaks.TryGetValue(key,out var previous)&&DateTimeOffset.UtcNow-previous.LastSeen<TimeSpan.FromSeconds(12)&&amount>=previous.Total)
             deltaAmount=Math.Max(0,amount-previous.Total);
-        // The total is stored even when the delta is zero, so a repeated final event (same total)
-        // is swallowed instead of counted twice.
-        _giftStreaks[key]=(amount,DateTimeOffset.UtcNow);
+        // The total is stored while the streak is running, even when the delta is zero, so a
+        // repeated event with the same total is swallowed; a streak end clears it.
+        if(repeatEnd)_giftStreaks.TryRemove(key,out _);
+        else _giftStreaks[key]=(amount,DateTimeOffset.UtcNow);
         // A zero delta means no new gifts arrived; nothing is emitted, but stale streaks are still
         // pruned.
         if(deltaAmount==0){CleanupStreaks();return;}
