@@ -149,9 +149,13 @@ public sealed class CloudSyncService
 
     public async Task QueuePushAsync()
     {
-        // Any request within 2 seconds of the last successful push is dropped, not deferred.
+        // Any request within 2 seconds of the last successful push is handed to the merged push,
+        // which uploads the latest data shortly after, so it is not lost.
         if (DateTimeOffset.UtcNow - _lastPush < TimeSpan.FromSeconds(2))
+        {
+            _ = QueueLatestPushAsync();
             return;
+        }
 
         await PushAsync();
     }
