@@ -353,7 +353,7 @@ public sealed class RuleEngine
     private static long IncrementFor(EventRule rule, LiveEvent evt) =>
         rule.Trigger switch
         {
-            RuleTriggerType.Gift => Math.Max(1, evt.Gift?.DeltaAmount ?? evt.Gift?.Amount ?? 1),
+            RuleTriggerType.Gift => Math.Max(1, evt.Gift is null ? 1 : evt.Gift.DeltaAmount > 0 ? evt.Gift.DeltaAmount : evt.Gift.Amount),
             RuleTriggerType.Likes => Math.Max(1, evt.Likes),
             _ => 1
         };

@@ -289,7 +289,7 @@ public sealed class GarriBexRuntime : IAsyncDisposable
                 Nickname = DisplayUser(evt.User),
                 Comment = evt.Comment ?? "",
                 GiftName = evt.Gift?.Name ?? "",
-                Amount = evt.Type == LiveEventType.Like ? Math.Max(1, evt.Likes) : evt.Type == LiveEventType.Share ? Math.Max(1, evt.InteractionCount) : Math.Max(1, evt.Gift?.DeltaAmount ?? evt.Gift?.Amount ?? evt.InteractionCount),
+                Amount = evt.Type == LiveEventType.Like ? Math.Max(1, evt.Likes) : evt.Type == LiveEventType.Share ? Math.Max(1, evt.InteractionCount) : Math.Max(1, evt.Gift is not null ? (evt.Gift.DeltaAmount > 0 ? evt.Gift.DeltaAmount : evt.Gift.Amount) : evt.InteractionCount),
                 Coins = Math.Max(0, evt.Gift?.Coins ?? 0),
                 TimestampUnixMs = timestampMs
             });
@@ -390,7 +390,7 @@ public sealed class GarriBexRuntime : IAsyncDisposable
                 msg.SourceNickname = DisplayUser(source.User);
                 msg.SourceEvent = source.Type.ToString();
                 msg.SourceGift = source.Gift?.Name ?? "";
-                msg.SourceAmount = source.Type == LiveEventType.Like ? Math.Max(1, source.Likes) : source.Type == LiveEventType.Share ? Math.Max(1, source.InteractionCount) : Math.Max(1, source.Gift?.DeltaAmount ?? source.Gift?.Amount ?? source.InteractionCount);
+                msg.SourceAmount = source.Type == LiveEventType.Like ? Math.Max(1, source.Likes) : source.Type == LiveEventType.Share ? Math.Max(1, source.InteractionCount) : Math.Max(1, source.Gift is not null ? (source.Gift.DeltaAmount > 0 ? source.Gift.DeltaAmount : source.Gift.Amount) : source.InteractionCount);
                 var sw = Stopwatch.StartNew();
                 var gameResult = await _bridge.SendActionAsync(msg);
                 sw.Stop();
