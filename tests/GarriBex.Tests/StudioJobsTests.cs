@@ -186,6 +186,12 @@ public sealed class StudioJobsTests : IDisposable
         Assert.Equal("garribexcar", Assert.Single(await vehicles.ImportAsync([Path.Combine(car, "garribexcar.yft")])).Model);
         Assert.True((await vehicles.RebuildDlcAsync(game)).UpToDate);
         await VerifyRpf(VehicleManager.GetDlcPath(game), "appdata.xml", "setup2.xml", "vehicles.rpf", "vehicles_1_1.meta");
+        // A registry that can't be parsed stops the next import instead of being written over without its vehicles.
+        var registry = Path.Combine(_paths.Vehicles, "vehicles.json");
+        File.AppendAllText(registry, "}");
+        var damaged = File.ReadAllText(registry);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => vehicles.ImportAsync([Path.Combine(car, "garribexcar.yft")]));
+        Assert.Equal(damaged, File.ReadAllText(registry));
 
         var ped = Folder("Downloads", "a_f_y_garribex_01");
         var pedFiles = new[] { ".yft", ".ydd", ".ytd", ".ymt" }.Select(ext => Path.Combine(ped, "a_f_y_garribex_01" + ext)).ToArray();

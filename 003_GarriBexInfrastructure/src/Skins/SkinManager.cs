@@ -371,9 +371,10 @@ public sealed class SkinManager
         $"</dataFiles><contentChangeSets><Item><changeSetName>{ChangeSet}</changeSetName><mapChangeSetData/><filesToEnable><Item>{Device}:/peds.rpf</Item><Item>{Device}:/peds.meta</Item></filesToEnable><filesToDisable/></Item></contentChangeSets><patchFiles/></CDataFileMgr__ContentsOfDataFileXml>";
     private static string BuildSetup() => $"<?xml version=\"1.0\" encoding=\"UTF-8\"?><SSetupData><deviceName>{Device}</deviceName><datFile>appdata.xml</datFile><timeStamp>2026-08-24T00:00:00Z</timeStamp><nameHash>{DlcPackName}</nameHash><contentChangeSetGroups><Item><NameHash>GROUP_STARTUP</NameHash><ContentChangeSets><Item>{ChangeSet}</Item></ContentChangeSets></Item></contentChangeSetGroups><type>EXTRACONTENT_COMPAT_PACK</type><order value=\"1\"/></SSetupData>";
     /// <summary>
-    /// A registry that is missing, unreadable or null is treated as empty.
+    /// A registry that is missing or null is treated as empty. A registry that cannot be read or
+    /// parsed raises an error, so the stored list is not replaced by an empty one.
     /// </summary>
-    private async Task<CustomSkinRegistry> LoadUnsafeAsync(CancellationToken ct) { if (!File.Exists(RegistryPath)) return new(); try { return JsonSerializer.Deserialize<CustomSkinRegistry>(await File.ReadAllTextAsync(RegistryPath, ct), _json) ?? new(); } catch { return new(); } }
+    private async Task<CustomSkinRegistry> LoadUnsafeAsync(CancellationToken ct) { if (!File.Exists(RegistryPath)) return new(); try { return JsonSerializer.Deserialize<CustomSkinRegistry>(await File.ReadAllTextAsync(RegistryPath, ct), _json) ?? new(); } catch (Exception ex) when (ex is not OperationCanceledException) { throw new InvalidOperationException("Não foi possível ler o registro de skins: " + ex.Message, ex); } }
     private async Task SaveUnsafeAsync(CustomSkinRegistry r, CancellationToken ct) { Directory.CreateDirectory(_paths.Skins); await File.WriteAllTextAsync(RegistryPath, JsonSerializer.Serialize(r, _json), new UTF8Encoding(false), ct); }
     private static void Normalize(CustomSkinRegistry r) { r.Skins ??= new(); foreach (var s in r.Skins) { s.Files ??= new(); s.Model = (s.Model ?? "").Trim(); s.PedTemplate = NormalizeTemplate(s.PedTemplate); } }
     private static string NormalizeTemplate(string? template) => string.Equals((template ?? "").Trim(), "female", StringComparison.OrdinalIgnoreCase) ? "female" : "male";

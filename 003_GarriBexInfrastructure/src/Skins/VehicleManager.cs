@@ -476,10 +476,10 @@ public sealed class VehicleManager
     /// </summary>
     private static string BuildSetup() => "<?xml version=\"1.0\" encoding=\"UTF-8\"?><SSetupData><deviceName>dlc_garribexvehicles</deviceName><datFile>appdata.xml</datFile><timeStamp>2026-08-24T00:00:00Z</timeStamp><nameHash>garribexvehicles</nameHash><contentChangeSetGroups><Item><NameHash>GROUP_STARTUP</NameHash><ContentChangeSets><Item>garribexvehicles_AUTOGEN</Item></ContentChangeSets></Item></contentChangeSetGroups><type>EXTRACONTENT_COMPAT_PACK</type><order value=\"1\"/></SSetupData>";
     /// <summary>
-    /// A registry that is missing, unreadable or null is treated as empty. Saving after a read
-    /// failure therefore replaces the stored list.
+    /// A registry that is missing or null is treated as empty. A registry that cannot be read or
+    /// parsed raises an error, so the stored list is not replaced by an empty one.
     /// </summary>
-    private async Task<CustomVehicleRegistry> LoadUnsafeAsync(CancellationToken ct) { if (!File.Exists(RegistryPath)) return new(); try { return JsonSerializer.Deserialize<CustomVehicleRegistry>(await File.ReadAllTextAsync(RegistryPath, ct), _json) ?? new(); } catch { return new(); } }
+    private async Task<CustomVehicleRegistry> LoadUnsafeAsync(CancellationToken ct) { if (!File.Exists(RegistryPath)) return new(); try { return JsonSerializer.Deserialize<CustomVehicleRegistry>(await File.ReadAllTextAsync(RegistryPath, ct), _json) ?? new(); } catch (Exception ex) when (ex is not OperationCanceledException) { throw new InvalidOperationException("Não foi possível ler o registro de veículos: " + ex.Message, ex); } }
     private async Task SaveUnsafeAsync(CustomVehicleRegistry r, CancellationToken ct) { Directory.CreateDirectory(_paths.Vehicles); await File.WriteAllTextAsync(RegistryPath, JsonSerializer.Serialize(r, _json), new UTF8Encoding(false), ct); }
     /// <summary>
     /// Older records that have only Model are upgraded, and Model is then kept equal to the first
