@@ -158,6 +158,9 @@ public partial class GarriBex : Script
         Function.Call(Hash.SET_CLOCK_TIME, hour, 0, 0);
     }
 
+    private string timedDifficultyBase;
+    private int timedDifficultyCount;
+
     private void SetDifficulty(Dictionary<string, object> p)
     {
         string previous = difficulty;
@@ -166,10 +169,17 @@ public partial class GarriBex : Script
         int duration = GetInt(p, "durationMs", 0);
         if (duration > 0)
         {
-            // This restores the level saved when this call was made. If effects overlap, the one
-            // that expires last decides the final level.
-            AddTimedEffect(new TimedEffect(Game.GameTime + duration, () => { difficulty = previous; }));
+            // When all overlapping timed changes have expired, the level from before the first of
+            // them returns.
+            if (timedDifficultyCount == 0) timedDifficultyBase = previous;
+            timedDifficultyCount++;
+            AddTimedEffect(new TimedEffect(Game.GameTime + duration, () =>
+            {
+                timedDifficultyCount--;
+                if (timedDifficultyCount <= 0) { timedDifficultyCount = 0; difficulty = timedDifficultyBase; }
+            }));
         }
+        else if (timedDifficultyCount > 0) timedDifficultyBase = difficulty;
     }
 
     private float DifficultySpeed()
@@ -186,22 +196,23 @@ public partial class GarriBex : Script
     {
         float amount = Math.Max(-10f, Math.Min(10f, GetFloat(p, "amount", 3f)));
         int duration = Clamp(GetInt(p, "durationMs", 8000), 500, 30000);
-        // Positions are saved before any barrier moves, so the timed restore returns each one to
-        // where it was when this effect began.
+        // Each barrier's shift is saved, so the timed restore takes back only the shift made by
+        // this effect, even when other moves overlap.
         List<Tuple<Prop, Vector3>> old = new List<Tuple<Prop, Vector3>>();
         foreach (Prop barrier in movableBarriers)
         {
             if (!Exists(barrier)) continue;
-            old.Add(Tuple.Create(barrier, barrier.Position));
             Vector3 rel = barrier.Position - rampBase;
             // A barrier on the left of the ramp centre gets +1, and one on the right gets -1. So a
             // positive amount moves both sides toward the centre line, and a negative amount moves
             // them apart.
             float side = (rel.X * RightVector().X + rel.Y * RightVector().Y) < 0f ? 1f : -1f;
+            Vector3 shift = RightVector() * (side * amount);
+            old.Add(Tuple.Create(barrier, shift));
             // The barrier is unfrozen only for the move and then frozen again, so it keeps its new
             // place.
             Function.Call(Hash.FREEZE_ENTITY_POSITION, barrier.Handle, false);
-            barrier.Position = barrier.Position + RightVector() * (side * amount);
+            barrier.Position = barrier.Position + shift;
             Function.Call(Hash.FREEZE_ENTITY_POSITION, barrier.Handle, true);
         }
         AddTimedEffect(new TimedEffect(Game.GameTime + duration, () =>
@@ -210,7 +221,7 @@ public partial class GarriBex : Script
             {
                 if (!Exists(item.Item1)) continue;
                 Function.Call(Hash.FREEZE_ENTITY_POSITION, item.Item1.Handle, false);
-                item.Item1.Position = item.Item2;
+                item.Item1.Position = item.Item1.Position - item.Item2;
                 Function.Call(Hash.FREEZE_ENTITY_POSITION, item.Item1.Handle, true);
             }
         }));
