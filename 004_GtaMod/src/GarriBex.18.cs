@@ -461,10 +461,11 @@ public partial class GarriBex : Script
         {
             using (OutputArgument pos = new OutputArgument())
             using (OutputArgument head = new OutputArgument())
+            using (OutputArgument lanes = new OutputArgument())
             {
                 // Asks for the 1st closest vehicle node near the desired point. The output heading
                 // becomes the vehicle heading.
-                if (Function.Call<bool>(Hash.GET_NTH_CLOSEST_VEHICLE_NODE_WITH_HEADING, desired.X, desired.Y, desired.Z, pos, head, 1, 3f, 0))
+                if (Function.Call<bool>(Hash.GET_NTH_CLOSEST_VEHICLE_NODE_WITH_HEADING, desired.X, desired.Y, desired.Z, 1, pos, head, lanes, 1, 3f, 0f))
                 {
                     position = pos.GetResult<Vector3>();
                     heading = head.GetResult<float>();
