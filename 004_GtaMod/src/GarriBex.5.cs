@@ -31,7 +31,7 @@ public partial class GarriBex : Script
         Function.Call(Hash.FREEZE_ENTITY_POSITION, prop.Handle, true);
         // Alpha failures are ignored so that a rejected call cannot stop the prop from being
         // registered.
-        try { Function.Call(Hash.SET_ENTITY_ALPHA, prop.Handle, 260); } catch { }
+        try { Function.Call(Hash.SET_ENTITY_ALPHA, prop.Handle, 255); } catch { }
         rampProps.Add(prop);
         // Only every 18th prop counts toward the running total of all ramp props, and only when a
         // barrier is asked for, so few pieces become movable barriers.
@@ -59,7 +59,7 @@ public partial class GarriBex : Script
         Vector3 modelRight = measuredLongAxisIsX ? u : v;
         SetEntityBasisCentered(prop, model, pos, modelForward, modelRight, up);
         Function.Call(Hash.FREEZE_ENTITY_POSITION, prop.Handle, true);
-        try { Function.Call(Hash.SET_ENTITY_ALPHA, prop.Handle, 260); } catch { }
+        try { Function.Call(Hash.SET_ENTITY_ALPHA, prop.Handle, 255); } catch { }
         rampProps.Add(prop);
         if (barrier && rampProps.Count % 18 == 0) movableBarriers.Add(prop);
         return prop;
