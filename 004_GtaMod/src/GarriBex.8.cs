@@ -425,19 +425,22 @@ public partial class GarriBex : Script
         podiumFxAssetRequested = false;
         celebrationFxAssetRequested = false;
         moneyRainStarted = false;
+        podiumBuiltForCount = -1;
     }
+
+    private int podiumBuiltForCount = -1;
 
     private void UpdatePodiumMaybe()
     {
         if (state != "VICTORY" || finishPoint == Vector3.Zero || (topLikers.Count == 0 && topGifters.Count == 0))
         {
-            if (podiumPeds.Count > 0) ClearPodiumPeds();
+            if (podiumPeds.Count > 0 || podiumBuiltForCount >= 0) ClearPodiumPeds();
             return;
         }
-        // A rebuild happens whenever the number of peds differs from the expected count of up to
-        // three per list, e.g. 2 likers and 3 gifters expect 5.
+        // A rebuild happens whenever the expected count of up to three per list differs from the
+        // count the podium was last built for, e.g. 2 likers and 3 gifters expect 5.
         int expected = Math.Min(3, topLikers.Count) + Math.Min(3, topGifters.Count);
-        if (podiumPeds.Count != expected) BuildPodiumPeds();
+        if (podiumBuiltForCount != expected) { BuildPodiumPeds(); podiumBuiltForCount = expected; }
     }
 
     private string RandomPodiumPedModel()
