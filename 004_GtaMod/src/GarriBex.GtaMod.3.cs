@@ -133,7 +133,10 @@ public partial class GarriBex : Script
                 }
             }
         }
-        syndicateWalkTaskAt = Game.GameTime;
+        if (syndicateWalkTaskAt == 0 || Game.GameTime - syndicateWalkTaskAt > 15000)
+        {
+            syndicateWalkTaskAt = Game.GameTime;
+        }
     }
 
     private void UpdateSyndicateVehicles()
