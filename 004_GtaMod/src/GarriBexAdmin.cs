@@ -186,16 +186,16 @@ public partial class GarriBex : Script
         }
 
         Vector3 ForwardVector() {
-            // Heading is degrees clockwise from +Y: heading 0 gives forward (0,1,0), heading 90
-            // gives (1,0,0).
+            // Heading is degrees counter-clockwise from +Y: heading 0 gives forward (0,1,0),
+            // heading 90 gives (-1,0,0).
             double r = rampHeading * Math.PI / 180.0;
-            return new Vector3((float)Math.Sin(r), (float)Math.Cos(r), 0);
+            return new Vector3((float)(-Math.Sin(r)), (float)Math.Cos(r), 0);
         }
 
         Vector3 RightVector() {
             double r = rampHeading * Math.PI / 180.0;
             // Right is forward rotated 90° clockwise; heading 0 gives (1,0,0).
-            return new Vector3((float)Math.Cos(r), (float)(-Math.Sin(r)), 0);
+            return new Vector3((float)Math.Cos(r), (float)Math.Sin(r), 0);
         }
 
         Vector3 SurfaceRightVector() {
