@@ -490,7 +490,7 @@ public partial class GarriBex : Script
         if (autoSpectatorHidden || autoSpectatorCaptured) RestoreAutomaticSpectator();
         try
         {
-            Function.Call(Hash.SET_EVERYONE_IGNORE_PLAYER, Game.Player.Handle, true, 0);
+            Function.Call(Hash.SET_EVERYONE_IGNORE_PLAYER, Game.Player.Handle, false, 0);
             Function.Call(Hash.FREEZE_ENTITY_POSITION, player.Handle, false);
             Function.Call(Hash.SET_ENTITY_COLLISION, player.Handle, true, true);
             Function.Call(Hash.SET_ENTITY_VISIBLE, player.Handle, true, false);
