@@ -97,23 +97,23 @@ public sealed class UpdaterWindow : Window
             // entries.
             if (Directory.Exists(staging)) Directory.Delete(staging, true);
             Directory.CreateDirectory(staging);
-            ExtractSafe(package, staging);
-            string payload = FindPayloadRoot(staging);
+            await Task.Run(() => ExtractSafe(package, staging));
+            string payload = await Task.Run(() => FindPayloadRoot(staging));
             SetProgress(72, "Creating recovery backup…");
-            string backup = CreateBackup(payload);
+            string backup = await Task.Run(() => CreateBackup(payload));
             SetProgress(82, "Replacing application files…");
             // From here on the install folder changes; the returned list holds files that did not
             // exist before, so a rollback can remove them.
-            var addedFiles = ApplyPayload(payload, backup);
+            var addedFiles = await Task.Run(() => ApplyPayload(payload, backup));
             try
             {
-                ApplyDeleteManifest(payload, backup);
+                await Task.Run(() => ApplyDeleteManifest(payload, backup));
             }
             catch
             {
                 // If deleting obsolete files fails, replaced files go back from the backup and
                 // newly added ones are removed, keeping the previous version runnable.
-                RestorePayloadBackup(backup);
+                await Task.Run(() => RestorePayloadBackup(backup));
                 foreach (var added in addedFiles)
                     try { File.Delete(added); } catch { }
                 throw;
