@@ -23,7 +23,7 @@ public sealed class ModManager
     private const string ModAssembly = "GarriBex.dll";
     private const string ConfigFileName = "GarriBex.config.ini";
     /// <summary>
-    /// The mod's own layout version (GarriBex.16.cs writes 19). Anything lower makes the mod's
+    /// The mod's own layout version (GarriBex.RuntimeConfigWriter.cs writes 19). Anything lower makes the mod's
     /// LoadConfig run its upgrade steps, which overwrite the values written here.
     /// </summary>
     private const string ModLayoutVersion = "19";
@@ -366,7 +366,7 @@ public sealed class ModManager
     }
 
     /// <summary>
-    /// Keys read by the mod's LoadConfig, named as GarriBex.16.cs writes them, with the RampSettings
+    /// Keys read by the mod's LoadConfig, named as GarriBex.RuntimeConfigWriter.cs writes them, with the RampSettings
     /// property that feeds each one.
     /// </summary>
     private static IEnumerable<(string Key, object Value)> RampEntries(RampSettings s) => new (string, object)[]
