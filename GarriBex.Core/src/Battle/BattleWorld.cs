@@ -77,8 +77,8 @@ private void Move(BattlePlayer p,double dt)
 double speed=Config.MoveSpeed*(p.BoostUntil>Time?p.Boost:1)*(p.ChargedUntil>Time?Config.FullEnergySpeed:1)*(p.CarryFlag>=0?1-Config.FlagSpeedPenalty:1);
 p.Velocity=Math.Min(speed,p.Velocity+dt*12);
 // Movement per tick follows the current velocity, limited by the remaining energy.
-double by3=Math.Min(distNext,Math.Min(p.Velocity*dt,p.InteractionEnergy/Config.EnergyPerMeter));
-var step=new BattlePoint(p.X+(next.X-p.X)/distNext*by3,p.Y+(next.Y-p.Y)/distNext*by3);
+double stepDistance=Math.Min(distNext,Math.Min(p.Velocity*dt,p.InteractionEnergy/Config.EnergyPerMeter));
+var step=new BattlePoint(p.X+(next.X-p.X)/distNext*stepDistance,p.Y+(next.Y-p.Y)/distNext*stepDistance);
 // Soft repulsion from nearby bodies (anti-cling).
 foreach(var other in Players.Where(x=>x.Id!=p.Id&&x.IsAlive&&x.Position.Distance(step)<1.1))
 {
@@ -88,7 +88,7 @@ foreach(var other in Players.Where(x=>x.Id!=p.Id&&x.IsAlive&&x.Position.Distance
  // used.
  if(d<.01){nx=p.Team==0?1:-1;ny=.3;d=1;}
  // Repulsion never exceeds this tick's step and fades to zero at 1.1 apart.
- var force=Math.Min(by3,(1.1-d)*.5);
+ var force=Math.Min(stepDistance,(1.1-d)*.5);
  var repulsed=new BattlePoint(step.X+nx/d*force,step.Y+ny/d*force);
  if(Navigation.Walkable(repulsed,.38))step=repulsed;
 }
@@ -391,8 +391,7 @@ var spawns=Mode=="DEATHMATCH"?Arena.Spawns:Arena.Spawns.Where(pos=>p.Team==0?pos
 var enemies=Players.Where(x=>x.Id!=p.Id&&x.IsAlive&&x.IsInLive&&(Mode=="DEATHMATCH"||x.Team!=p.Team)).ToArray();
 var chosen=spawns.SelectMany(pos=>Enumerable.Range(0,12).Select(n=>new BattlePoint(pos.X+Math.Cos(n*Math.PI/6)*(1+n%3*.6),pos.Y+Math.Sin(n*Math.PI/6)*(1+n%3*.6)))).Where(pos=>Navigation.Walkable(pos,.38)).ToArray()
  .OrderByDescending(pos=>(enemies.Length==0?0:Math.Min(25,enemies.Min(e=>e.Position.Distance(pos))))+Math.Min(8,Players.Where(other=>other.Id!=p.Id&&other.IsAlive).Select(other=>other.Position.Distance(pos)).DefaultIfEmpty(8).Min())*3+_random.NextDouble()*.2).FirstOrDefault(spawns[0]);
-var sp=chosen;
-p.X=sp.X;p.Y=sp.Y;p.Health=p.MaxHealth;p.Armor=0;p.IsAlive=true;p.State=p.InteractionEnergy>0?"IDLE":"TIRED";p.Weapon="pistol";p.Ammo=12;p.ReserveAmmo=36;p.ReloadUntil=0;p.NextFire=Time;p.ProtectedUntil=Time+Config.SpawnProtection;p.Tower="";p.TowerPhase="";p.Elevation=0;p.SniperUntil=0;p.ShieldUntil=0;p.BoostUntil=0;p.UpgradeUntil=0;p.RadarUntil=0;p.Route.Clear();p.RouteIndex=0;p.NextThink=0;p.NextPath=0;p.Velocity=0;p.TargetId="";p.Damagers.Clear();p.CarryFlag=-1;p.Objectives.Clear();p.MagnetUntil=p.RegenUntil=0;p.ResourceId=0;Emit("spawn",p.Position);}
+p.X=chosen.X;p.Y=chosen.Y;p.Health=p.MaxHealth;p.Armor=0;p.IsAlive=true;p.State=p.InteractionEnergy>0?"IDLE":"TIRED";p.Weapon="pistol";p.Ammo=12;p.ReserveAmmo=36;p.ReloadUntil=0;p.NextFire=Time;p.ProtectedUntil=Time+Config.SpawnProtection;p.Tower="";p.TowerPhase="";p.Elevation=0;p.SniperUntil=0;p.ShieldUntil=0;p.BoostUntil=0;p.UpgradeUntil=0;p.RadarUntil=0;p.Route.Clear();p.RouteIndex=0;p.NextThink=0;p.NextPath=0;p.Velocity=0;p.TargetId="";p.Damagers.Clear();p.CarryFlag=-1;p.Objectives.Clear();p.MagnetUntil=p.RegenUntil=0;p.ResourceId=0;Emit("spawn",p.Position);}
 private bool SeekResource(BattlePlayer p,BattlePlayer[] enemies)
 {
  var weapon=BattleWeapons.Get(p.Weapon);

@@ -25,7 +25,7 @@ public sealed partial class WebAppBridge : IDisposable
         // Counts actions across rules, skipping the "orbit" and "syndicate" scopes
         // (case-insensitive); a rule with null Actions adds zero. Example: rules with 3, null and
         // 2 actions, none in those scopes, give 5.
-        var ruleCount = premiumModesEntitled
+        var ruleActionCount = premiumModesEntitled
             ? (await _services.Database.GetRulesAsync().ConfigureAwait(true))
                 .Where(static r => !string.Equals(r.ModeScope, "orbit", StringComparison.OrdinalIgnoreCase)
                     && !string.Equals(r.ModeScope, "syndicate", StringComparison.OrdinalIgnoreCase))
@@ -62,7 +62,7 @@ public sealed partial class WebAppBridge : IDisposable
             gameplayUnlocked = _services.HasGameplay,
             ruleTriggerLimit = _services.RuleTriggerLimit == int.MaxValue ? -1 : _services.RuleTriggerLimit,
             ruleTriggerCount = 0,
-            ruleActionCount = ruleCount
+            ruleActionCount
         } : null;
         var status = await BuildStatusAsync().ConfigureAwait(true);
         var gifts = premiumModesEntitled

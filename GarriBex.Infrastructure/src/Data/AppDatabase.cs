@@ -58,33 +58,33 @@ CREATE TABLE IF NOT EXISTS overlay_layouts(id TEXT PRIMARY KEY, json TEXT NOT NU
         await EnsureColumnAsync(db,"observed_gifts","source","TEXT NOT NULL DEFAULT 'live_event'");
         await EnsureColumnAsync(db,"observed_gifts","available","INTEGER NOT NULL DEFAULT 1");
         await EnsureColumnAsync(db,"observed_gifts","first_seen_at","TEXT NOT NULL DEFAULT ''");
-        var normalizeGiftDates=db.CreateCommand();
+        var startupCommand=db.CreateCommand();
         // A column added with DEFAULT '' leaves older rows blank. Copying last_seen_at in gives
         // them a real date, which the first_seen_at merge in UpsertGiftCoreAsync depends on.
-        normalizeGiftDates.CommandText="UPDATE observed_gifts SET first_seen_at=last_seen_at WHERE first_seen_at='' OR first_seen_at IS NULL";
-        await normalizeGiftDates.ExecuteNonQueryAsync();
-        await normalizeGiftDates.DisposeAsync();
+        startupCommand.CommandText="UPDATE observed_gifts SET first_seen_at=last_seen_at WHERE first_seen_at='' OR first_seen_at IS NULL";
+        await startupCommand.ExecuteNonQueryAsync();
+        await startupCommand.DisposeAsync();
         await EnsureColumnAsync(db,"live_event_log","session_id","TEXT NULL");
         await EnsureColumnAsync(db,"live_event_log","gift_coins","INTEGER NOT NULL DEFAULT 0");
         await EnsureColumnAsync(db,"live_event_log","viewers","INTEGER NOT NULL DEFAULT 0");
-        normalizeGiftDates=db.CreateCommand();
+        startupCommand=db.CreateCommand();
         // Both indexes start with session_id. That column serves the per-session log reads, the
         // event ordering by id and the per-user grouping.
-        normalizeGiftDates.CommandText="CREATE INDEX IF NOT EXISTS idx_live_event_session ON live_event_log(session_id, id); CREATE INDEX IF NOT EXISTS idx_live_event_user ON live_event_log(session_id, username);";
-        await normalizeGiftDates.ExecuteNonQueryAsync();
-        await normalizeGiftDates.DisposeAsync();
-        normalizeGiftDates=db.CreateCommand();
+        startupCommand.CommandText="CREATE INDEX IF NOT EXISTS idx_live_event_session ON live_event_log(session_id, id); CREATE INDEX IF NOT EXISTS idx_live_event_user ON live_event_log(session_id, username);";
+        await startupCommand.ExecuteNonQueryAsync();
+        await startupCommand.DisposeAsync();
+        startupCommand=db.CreateCommand();
         // Retention keeps the 5 sessions with the latest started_at. LIMIT -1 OFFSET 5 selects
         // every session after the first five. Log rows are deleted first because their subquery
         // reads live_sessions. Log rows with a NULL session_id never match. event_history keeps
         // the 50,000 highest ids.
-        normalizeGiftDates.CommandText="""
+        startupCommand.CommandText="""
 DELETE FROM live_event_log WHERE session_id IN (SELECT id FROM live_sessions ORDER BY started_at DESC LIMIT -1 OFFSET 5);
 DELETE FROM live_sessions WHERE id IN (SELECT id FROM live_sessions ORDER BY started_at DESC LIMIT -1 OFFSET 5);
 DELETE FROM event_history WHERE id NOT IN (SELECT id FROM event_history ORDER BY id DESC LIMIT 50000);
 """;
-        await normalizeGiftDates.ExecuteNonQueryAsync();
-        await normalizeGiftDates.DisposeAsync();
+        await startupCommand.ExecuteNonQueryAsync();
+        await startupCommand.DisposeAsync();
         // Seeds only when the rules table is empty, so a user who deletes every rule gets the
         // defaults back on the next start.
         if((await GetRulesAsync()).Count==0) await SeedRulesAsync();
@@ -244,7 +244,7 @@ INSERT OR IGNORE INTO live_event_log(session_id,event_id,type,username,nickname,
         return ExecuteWriteAsync(async db=>{
             using var tx=db.BeginTransaction();
             await using(var settings=db.CreateCommand()){settings.Transaction=tx;settings.CommandText="INSERT INTO settings(key,value) VALUES('overlay_editor',$editor),('overlay_css',$css) ON CONFLICT(key) DO UPDATE SET value=excluded.value";settings.Parameters.AddWithValue("$editor",string.IsNullOrWhiteSpace(editorJson)?"{}":editorJson);settings.Parameters.AddWithValue("$css",css??"");await settings.ExecuteNonQueryAsync();}
-            await using(var settings=db.CreateCommand()){settings.Transaction=tx;settings.CommandText="INSERT INTO overlay_layouts(id,json,updated_at) VALUES('main',$json,$at) ON CONFLICT(id) DO UPDATE SET json=$json,updated_at=$at";settings.Parameters.AddWithValue("$json",widgetJson);settings.Parameters.AddWithValue("$at",DateTimeOffset.UtcNow.ToString("O"));await settings.ExecuteNonQueryAsync();}
+            await using(var layout=db.CreateCommand()){layout.Transaction=tx;layout.CommandText="INSERT INTO overlay_layouts(id,json,updated_at) VALUES('main',$json,$at) ON CONFLICT(id) DO UPDATE SET json=$json,updated_at=$at";layout.Parameters.AddWithValue("$json",widgetJson);layout.Parameters.AddWithValue("$at",DateTimeOffset.UtcNow.ToString("O"));await layout.ExecuteNonQueryAsync();}
             await tx.CommitAsync();
         });
     }

@@ -18,7 +18,7 @@ public sealed class GarriBexRuntime : IAsyncDisposable
     private readonly ILiveService _live;
     private readonly GameBridgeServer _bridge;
     private readonly OverlayServer _overlay;
-    private readonly RuleEngine _rules;
+    private readonly RuleEngine _ruleEngine;
     private readonly RemoteTelemetryService _telemetry;
     private readonly SemaphoreSlim _eventConcurrency = new(24, 24);
     private readonly SemaphoreSlim _connectionGate = new(1, 1);
@@ -85,13 +85,13 @@ public sealed class GarriBexRuntime : IAsyncDisposable
     public IReadOnlyDictionary<string, long> SessionEventCounts => new Dictionary<string, long>(_eventCounts, StringComparer.OrdinalIgnoreCase);
     public IReadOnlyDictionary<string, long> RuleHitCounts => new Dictionary<string, long>(_ruleHitCounts, StringComparer.OrdinalIgnoreCase);
 
-    public GarriBexRuntime(AppDatabase db, ILiveService live, GameBridgeServer bridge, OverlayServer overlay, RuleEngine rules, RemoteTelemetryService telemetry)
+    public GarriBexRuntime(AppDatabase db, ILiveService live, GameBridgeServer bridge, OverlayServer overlay, RuleEngine ruleEngine, RemoteTelemetryService telemetry)
     {
         _db = db;
         _live = live;
         _bridge = bridge;
         _overlay = overlay;
-        _rules = rules;
+        _ruleEngine = ruleEngine;
         _telemetry = telemetry;
         _live.EventReceived += HandleLiveEventAsync;
         _live.ConnectionChanged += (_, _) => StateChanged?.Invoke();
@@ -136,7 +136,7 @@ public sealed class GarriBexRuntime : IAsyncDisposable
         }
         try { oldRuleVersion.Cancel(); } catch { }
         oldRuleVersion.Dispose();
-        _rules.ResetRuleState(changedRuleIds);
+        _ruleEngine.ResetRuleState(changedRuleIds);
         _overlay.SetRules(fresh);
         // Drops due times for rules that no longer exist, are disabled, or stopped being timer
         // rules, so a re-enabled timer starts a fresh interval.
@@ -172,7 +172,7 @@ public sealed class GarriBexRuntime : IAsyncDisposable
             _overlay.SetGiftBrlRate(await LoadGiftBrlRateAsync());
             while (_recent.TryDequeue(out _)) { }
             _sessionId = Guid.NewGuid().ToString("N");
-            _rules.ResetCounters();
+            _ruleEngine.ResetCounters();
             _timerDue.Clear();
             _overlay.SetStreamer(streamer);
             // The session row is written before connecting, so events arriving during ConnectAsync
@@ -281,7 +281,6 @@ public sealed class GarriBexRuntime : IAsyncDisposable
         // overlay, history and context.
         if (evt.Type is not LiveEventType.Timer and not LiveEventType.ViewerCount and not LiveEventType.Connected and not LiveEventType.Disconnected and not LiveEventType.LiveEnded)
         {
-            var timestampMs = evt.Timestamp.ToUnixTimeMilliseconds();
             await _bridge.SendLiveEventAsync(new LiveDisplayEventMessage
             {
                 EventType = evt.Type.ToString(),
@@ -291,7 +290,7 @@ public sealed class GarriBexRuntime : IAsyncDisposable
                 GiftName = evt.Gift?.Name ?? "",
                 Amount = evt.Type == LiveEventType.Like ? Math.Max(1, evt.Likes) : evt.Type == LiveEventType.Share ? Math.Max(1, evt.InteractionCount) : Math.Max(1, evt.Gift is not null ? (evt.Gift.DeltaAmount > 0 ? evt.Gift.DeltaAmount : evt.Gift.Amount) : evt.InteractionCount),
                 Coins = Math.Max(0, evt.Gift?.Coins ?? 0),
-                TimestampUnixMs = timestampMs
+                TimestampUnixMs = evt.Timestamp.ToUnixTimeMilliseconds()
             });
         }
 
@@ -347,7 +346,7 @@ public sealed class GarriBexRuntime : IAsyncDisposable
                     .Where(r => !ExternalModuleActive && RuleMatchesMode(r, activeMode) && (RuleAllowed?.Invoke(r) ?? true))
                     .ToList();
             }
-            var executions = await _rules.ProcessAsync(evt, matching, async (action, source) =>
+            var executions = await _ruleEngine.ProcessAsync(evt, matching, async (action, source) =>
             {
                 // Checked before each action, so a rule chain still running after a reload stops
                 // at its next action instead of firing stale game commands.

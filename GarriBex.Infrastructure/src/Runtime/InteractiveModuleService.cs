@@ -156,13 +156,13 @@ public sealed class InteractiveModuleService : IAsyncDisposable
                 for (var i = 0; i < Math.Clamp(count, 1, 30); i++) { var demo = _battle.Join("demo-" + run + "-" + i, "Teste " + (i + 1), "", -1); if (demo is not null) { demo.Simulated = true; demo.InteractionEnergy = 100; } }
                 return _battle.Players.Count - before;
             }
-            var world = _worlds[scope]; var before2 = world.Actors.Count; var nonce = Guid.NewGuid().ToString("N");
+            var world = _worlds[scope]; var actorsBefore = world.Actors.Count; var nonce = Guid.NewGuid().ToString("N");
             // Spawning stops at MaxPlayers, so the result can be smaller than the requested count,
             // and Value staggers the spawns by 12 per index.
             for (var i = 0; i < Math.Clamp(count, 1, 30) && world.Actors.Count < world.Config.MaxPlayers; i++)
                 world.Apply(new RuleActionDefinition { Action = "mini.spawn", Value = i * 12 }, new LiveUser { Id = "demo-" + nonce + "-" + i, Nickname = "Teste " + (i + 1), AvatarUrl = "/modules/art/mini-" + scope.Split(':')[1] + ".svg" });
-            _status = "Partida de teste: " + (world.Actors.Count - before2) + " participantes simulados adicionados. Nova partida limpa a arena.";
-            return world.Actors.Count - before2;
+            _status = "Partida de teste: " + (world.Actors.Count - actorsBefore) + " participantes simulados adicionados. Nova partida limpa a arena.";
+            return world.Actors.Count - actorsBefore;
         }
     }
     public void TestRule(string scope, string id)
