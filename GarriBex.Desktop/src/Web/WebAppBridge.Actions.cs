@@ -106,8 +106,7 @@ public sealed partial class WebAppBridge : IDisposable
         var result = await _services.Bridge.SendActionAsync(new GameActionMessage { Action=action,Params=parameters,SourceUser=GetString(payload,"user"),SourceNickname=GetString(payload,"nickname") }, TimeSpan.FromSeconds(10));
         if (!result.Success) throw new InvalidOperationException(result.Error ?? "Comando não confirmado pelo GTA.");
         // ok is always true here, because a failed result has already thrown.
-        var ok=result.Success;object data=await BuildModesStateAsync();
-        return new{ok,message="Entidades do KOTH limpas.",modes=data};
+        return new{ok=result.Success,message="Entidades do KOTH limpas.",modes=await BuildModesStateAsync()};
     }
 
     // --- Seleção de áudio do vencedor do Orbit Clash ---

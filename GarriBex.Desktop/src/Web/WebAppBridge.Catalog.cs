@@ -346,8 +346,7 @@ public sealed partial class WebAppBridge : IDisposable
 
     private async Task<object> BuildLiveHudStateAsync()
     {
-        var settings = await LoadLiveHudSettingsAsync();
-        return settings;
+        return await LoadLiveHudSettingsAsync();
     }
 
     private async Task<object> SaveLiveHudAsync(JsonElement payload)
@@ -357,9 +356,8 @@ public sealed partial class WebAppBridge : IDisposable
         var settingsElement = payload.TryGetProperty("settings", out var nested) ? nested : payload;
         // Unlike loading, a bad payload here throws instead of falling back to defaults, so
         // invalid input is never saved.
-        var incoming = JsonSerializer.Deserialize<LiveHudSettings>(settingsElement.GetRawText(), _json)
+        var settings = JsonSerializer.Deserialize<LiveHudSettings>(settingsElement.GetRawText(), _json)
             ?? throw new InvalidOperationException("Configuração do HUD da LIVE inválida.");
-        var settings = incoming;
         settings.Normalize(CreateDefaultLiveHudSettings());
         // Settings are saved before syncing, so they persist even if the game is offline or
         // rejects them.
@@ -485,8 +483,7 @@ public sealed partial class WebAppBridge : IDisposable
 
     private async Task<object> BuildModStateAsync()
     {
-        var saved = await _services.Database.GetSettingAsync("gta_path");
-        var path = saved ?? "";
+        var path = await _services.Database.GetSettingAsync("gta_path") ?? "";
         // A blank saved path is passed as null, letting Detect search on its own.
         var status = _services.ModManager.Detect(string.IsNullOrWhiteSpace(path) ? null : path);
         // A path found by detection that differs from the saved one is written back, so later

@@ -104,8 +104,7 @@ public sealed partial class WebAppBridge
         if (premium is not null)
             throw new UnauthorizedAccessException($"A ação '{premium.Name}' exige GarriBex Premium ativo.");
         var gifts = await _services.Database.GetObservedGiftsAsync();
-        var evt = BuildTestEvent(rule, gifts);
-        await _services.Runtime.SimulateAsync(evt);
+        await _services.Runtime.SimulateAsync(BuildTestEvent(rule, gifts));
         return new { message = "Teste enviado ao runtime." };
     }
 
@@ -341,13 +340,12 @@ public sealed partial class WebAppBridge
         // without being awaited.
         if (_services.Auth.HasFeature("cloud_sync"))
             _services.CloudSync.QueueLatestPushAsync();
-        var nextRules = await BuildRulesAsync();
         return new
         {
             message = "Visual do evento salvo automaticamente sem alterar o gatilho ou a ação.",
             applied = true,
             sent = false,
-            rules = nextRules
+            rules = await BuildRulesAsync()
         };
     }
 
@@ -359,8 +357,7 @@ public sealed partial class WebAppBridge
             : [];
         if (incoming.Count == 0)
         {
-            var emptyRules = await BuildRulesAsync();
-            return new { message = "Nenhum evento ativo para atualizar.", applied = true, sent = false, rules = emptyRules };
+            return new { message = "Nenhum evento ativo para atualizar.", applied = true, sent = false, rules = await BuildRulesAsync() };
         }
         var stored = await _services.Database.GetRulesAsync();
         var changed = 0;
