@@ -62,7 +62,7 @@ public sealed partial class WebAppBridge : IDisposable
                 pending = false,
                 dlcPath = "",
                 dlcListEntry = "<Item>dlcpacks:/garribexskins/</Item>",
-                rawSkinCount = skins.Count(a => !string.IsNullOrWhiteSpace(a.Model) && a.Files.Count >= 4),
+                rawSkinCount = skins.Count(a => !string.IsNullOrWhiteSpace(a.Model) && a.Files.Count >= SkinManager.MinimumSkinFiles),
                 revision = 0L,
                 builtRevision = -1L,
                 message = "Selecione o GTA para o GarriBex criar mods/update/x64/dlcpacks/garribexskins/dlc.rpf automaticamente."
@@ -167,7 +167,7 @@ public sealed partial class WebAppBridge : IDisposable
         // parameters, for example 513 at the cap.
         var enabled = (await _services.Skins.ListAsync())
             .Where(x => !string.IsNullOrWhiteSpace(x.Model))
-            .Take(256)
+            .Take(ModManager.MaxSkins)
             .ToArray();
 
         // When the game is connected, the registry is pushed live and the mod files are not

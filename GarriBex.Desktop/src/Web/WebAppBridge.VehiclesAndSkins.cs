@@ -308,7 +308,7 @@ public sealed partial class WebAppBridge : IDisposable
         {
             x.Id, x.Name, x.Model, x.PreviewUrl, x.SourceType, x.Status, x.Notes, x.PedTemplate,
             files = x.Files.Select(Path.GetFileName).ToArray(), updatedAt = x.UpdatedAt,
-            canInstall = !string.IsNullOrWhiteSpace(x.Model) && x.Files.Count >= 4
+            canInstall = !string.IsNullOrWhiteSpace(x.Model) && x.Files.Count >= SkinManager.MinimumSkinFiles
         }).ToArray();
     }
 

@@ -23,11 +23,11 @@ public sealed class ModManager
     private const string ModAssembly = "GarriBex.dll";
     private const string ConfigFileName = "GarriBex.config.ini";
     /// <summary>
-    /// The mod's own layout version (GarriBex.RuntimeConfigWriter.cs writes 19). Anything lower makes the mod's
-    /// LoadConfig run its upgrade steps, which overwrite the values written here.
+    /// The mod's own layout version (GarriBex.RuntimeConfigWriter.cs writes 19). Anything lower
+    /// makes the mod's LoadConfig run its upgrade steps, which overwrite the values written here.
     /// </summary>
     private const string ModLayoutVersion = "19";
-    private const int MaxSkins = 256;
+    public const int MaxSkins = 256;
     private const int MaxObstacles = 48;
     private static readonly string[] GameExecutables = { "GTA5.exe", "GTA5_Enhanced.exe" };
     /// <summary>

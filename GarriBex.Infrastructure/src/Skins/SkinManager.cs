@@ -37,7 +37,7 @@ public sealed class SkinManager
     /// A skin enters the pack only with a model name and at least the four files of a ped
     /// (.yft, .ydd, .ytd, .ymt); the desktop counts "raw" skins with the same rule.
     /// </summary>
-    private const int MinimumSkinFiles = 4;
+    public const int MinimumSkinFiles = 4;
     private static readonly HashSet<string> PedExtensions = new(StringComparer.OrdinalIgnoreCase) { ".yft", ".ydd", ".ytd", ".ymt", ".yld" };
     private static readonly HashSet<string> ArchiveExtensions = new(StringComparer.OrdinalIgnoreCase) { ".oiv", ".zip" };
     private static readonly Regex ModelPattern = new("^[A-Za-z0-9_]{1,80}$", RegexOptions.Compiled | RegexOptions.CultureInvariant);
