@@ -218,7 +218,7 @@ public partial class GarriBex : Script {
     /// Only these three reasons, compared case-insensitively, earn a completion notice. Others,
     /// such as "preset-loaded" or "runtime", save silently.
     /// </summary>
-    private bool NotifySaveCompletion(string reason) {
+    private bool ShouldNotifySaveCompletion(string reason) {
         return string.Equals(reason, "F11", StringComparison.OrdinalIgnoreCase)
             || string.Equals(reason, "studio", StringComparison.OrdinalIgnoreCase)
             || string.Equals(reason, "language", StringComparison.OrdinalIgnoreCase);

@@ -500,10 +500,10 @@ public partial class GarriBex : Script
                 bool zEnabled; bool.TryParse(z[5], out zEnabled);
                 // A section's start is clamped to 0–99 and its end to 1–100. Start ≤ end is not
                 // enforced here.
-                phase.Sections.Add(new TrackSectionRuntime { xName = z[0], LocalStart = Math.Max(0.0f, Math.Min(99.0f, start)), LocalEnd = Math.Max(1.0f, Math.Min(100.0f, end)), Mode = NormalizeSurfaceMode(z[3]), Wave = Math.Max(0.0f, Math.Min(8.0f, wave)), Enabled = zEnabled });
+                phase.Sections.Add(new TrackSectionRuntime { Name = z[0], LocalStart = Math.Max(0.0f, Math.Min(99.0f, start)), LocalEnd = Math.Max(1.0f, Math.Min(100.0f, end)), Mode = NormalizeSurfaceMode(z[3]), Wave = Math.Max(0.0f, Math.Min(8.0f, wave)), Enabled = zEnabled });
             }
             // A phase with no usable section gets one full-width section covering the whole phase.
-            if (phase.Sections.Count == 0) phase.Sections.Add(new TrackSectionRuntime { xName = "Completo", LocalStart = 0.0f, LocalEnd = 100.0f, Mode = "full", Enabled = true });
+            if (phase.Sections.Count == 0) phase.Sections.Add(new TrackSectionRuntime { Name = "Completo", LocalStart = 0.0f, LocalEnd = 100.0f, Mode = "full", Enabled = true });
             trackPhases.Add(phase);
         }
         RebuildTrackSectionRanges();
@@ -526,10 +526,10 @@ public partial class GarriBex : Script
                 {
                     Dictionary<string, object> z = sections[j] as Dictionary<string, object>;
                     if (z == null) continue;
-                    phase.Sections.Add(new TrackSectionRuntime { xName = GetString(z, "name", "Trecho"), LocalStart = Math.Max(0.0f, Math.Min(99.0f, GetFloat(z, "startPercent", 0.0f))), LocalEnd = Math.Max(1.0f, Math.Min(100.0f, GetFloat(z, "endPercent", 100.0f))), Mode = NormalizeSurfaceMode(GetString(z, "surfaceMode", "full")), Wave = Math.Max(0.0f, Math.Min(8.0f, GetFloat(z, "waveAmplitudeMeters", 0.0f))), Enabled = GetBool(z, "enabled", true) });
+                    phase.Sections.Add(new TrackSectionRuntime { Name = GetString(z, "name", "Trecho"), LocalStart = Math.Max(0.0f, Math.Min(99.0f, GetFloat(z, "startPercent", 0.0f))), LocalEnd = Math.Max(1.0f, Math.Min(100.0f, GetFloat(z, "endPercent", 100.0f))), Mode = NormalizeSurfaceMode(GetString(z, "surfaceMode", "full")), Wave = Math.Max(0.0f, Math.Min(8.0f, GetFloat(z, "waveAmplitudeMeters", 0.0f))), Enabled = GetBool(z, "enabled", true) });
                 }
             }
-            if (phase.Sections.Count == 0) phase.Sections.Add(new TrackSectionRuntime { xName = "Completo", LocalStart = 0.0f, LocalEnd = 100.0f, Mode = "full", Enabled = true });
+            if (phase.Sections.Count == 0) phase.Sections.Add(new TrackSectionRuntime { Name = "Completo", LocalStart = 0.0f, LocalEnd = 100.0f, Mode = "full", Enabled = true });
             trackPhases.Add(phase);
         }
         // Unlike LoadTrackPhases, this also recomputes rampLengthMeters from the enabled phases.
@@ -621,7 +621,7 @@ public partial class GarriBex : Script
             for (int i = 0; i < phase.Sections.Count; i++)
             {
                 TrackSectionRuntime z = phase.Sections[i];
-                sections.Add(string.Join(",", new string[] { SafeConfigToken(z.xName), z.LocalStart.ToString("R", CultureInfo.InvariantCulture), z.LocalEnd.ToString("R", CultureInfo.InvariantCulture), NormalizeSurfaceMode(z.Mode), z.Wave.ToString("R", CultureInfo.InvariantCulture), z.Enabled.ToString().ToLowerInvariant() }));
+                sections.Add(string.Join(",", new string[] { SafeConfigToken(z.Name), z.LocalStart.ToString("R", CultureInfo.InvariantCulture), z.LocalEnd.ToString("R", CultureInfo.InvariantCulture), NormalizeSurfaceMode(z.Mode), z.Wave.ToString("R", CultureInfo.InvariantCulture), z.Enabled.ToString().ToLowerInvariant() }));
             }
             phases.Add(string.Join("~", new string[] { SafeConfigToken(phase.Name), phase.Length.ToString("R", CultureInfo.InvariantCulture), phase.Profile ?? "wave", phase.Enabled.ToString().ToLowerInvariant(), string.Join("^", sections) }));
         }

@@ -32,32 +32,32 @@ public partial class GarriBex : Script {
       return;
     }
 
-    string text2=who;
+    string interactionText=who;
     int r=180,g=190,b=210;
     if(evt=="Gift"){
       string gift=GetString(msg,"giftName",Tr("gift","presente","regalo","cadeau"));
-      text2+=" • "+gift+" x"+amount;
+      interactionText+=" • "+gift+" x"+amount;
       r=190;g=128;b=255;
     }else if(evt=="Like"){
-      text2+=" • +"+amount+" "+Tr("likes","curtidas","me gusta","likes");
+      interactionText+=" • +"+amount+" "+Tr("likes","curtidas","me gusta","likes");
       r=242;g=100;b=124;
     }else if(evt=="Follow"){
-      text2+=" • "+Tr("followed","seguiu","siguió","a suivi");
+      interactionText+=" • "+Tr("followed","seguiu","siguió","a suivi");
       r=88;g=221;b=155;
     }else if(evt=="Share"){
-      text2+=" • "+Tr("shared","compartilhou","compartió","a partagé");
+      interactionText+=" • "+Tr("shared","compartilhou","compartió","a partagé");
       r=91;g=170;b=255;
     }else if(evt=="Subscribe"){
-      text2+=" • "+Tr("Super Fan","Super Fã","Super Fan","Super Fan");
+      interactionText+=" • "+Tr("Super Fan","Super Fã","Super Fan","Super Fan");
       r=255;g=126;b=201;
     }else{
       // Unrecognised event types still show, with their raw name appended.
-      text2+=" • "+evt;
+      interactionText+=" • "+evt;
     }
 
     // The status copy is capped at 96 characters, while the on-screen line keeps the full text.
-    lastInteraction=text2.Length>96?text2.Substring(0,96):text2;
-    AddScreenFeed(liveInteractionScreen,text2,DisplayConfig("interaction"),r,g,b);
+    lastInteraction=interactionText.Length>96?interactionText.Substring(0,96):interactionText;
+    AddScreenFeed(liveInteractionScreen,interactionText,DisplayConfig("interaction"),r,g,b);
   }
 
   private void PruneScreenFeed(List<ScreenFeedEntry> list){
@@ -348,9 +348,9 @@ public partial class GarriBex : Script {
           // When the configured weapon name is unusable, the carbine rifle is used as the
           // fallback.
           int h=Game.GenerateHash(SafeWeaponName(onFootWeapon,"WEAPON_CARBINERIFLE"));
-          bool hasRifle=false;
-          try{ hasRifle=Function.Call<bool>(Hash.HAS_PED_GOT_WEAPON,player.Handle,(uint)h,false); }catch{}
-          if(!hasRifle){ ApplyKothOnFootWeapon(player); recovered++; }
+          bool hasWeapon=false;
+          try{ hasWeapon=Function.Call<bool>(Hash.HAS_PED_GOT_WEAPON,player.Handle,(uint)h,false); }catch{}
+          if(!hasWeapon){ ApplyKothOnFootWeapon(player); recovered++; }
         }
       }
     }
@@ -463,13 +463,13 @@ public partial class GarriBex : Script {
     string stats=pct+"     WINS  "+wins+"     LOSS  "+losses;
     DrawCenteredText(stats,cx,cy-0.002f*s,0.365f*s,255,255,255,255);
     float barW=0.37f*s;
-    float barX=cy+0.030f*s;
+    float barY=cy+0.030f*s;
     // Progress is clamped to 0..1 so the fill never leaves the track.
     float pct01=Math.Max(0f,Math.Min(1f,progress/100f));
-    DrawPanelRect(cx,barX,barW,0.009f*s,28,34,48,235);
+    DrawPanelRect(cx,barY,barW,0.009f*s,28,34,48,235);
     // The fill is centred at the left edge plus half its width, which keeps it anchored left.
     // Fills under 0.2% are not drawn.
-    if(pct01>0.002f) DrawPanelRect(cx-barW*0.5f+barW*pct01*0.5f,barX,barW*pct01,0.009f*s,119,83,235,255);
+    if(pct01>0.002f) DrawPanelRect(cx-barW*0.5f+barW*pct01*0.5f,barY,barW*pct01,0.009f*s,119,83,235,255);
     string status=(state=="PREPARING"?Tr("BUILDING RAMP","PREPARANDO PISTA","PREPARANDO RAMPA","CONSTRUCTION RAMPE"):(state=="PAUSED"?Tr("PAUSED","PAUSADO","PAUSADO","PAUSE"):DifficultyName()))+"  •  "+Tr("TARGET ","META ","META ","OBJECTIF ")+winTarget;
     DrawCenteredText(status,cx,cy+0.041f*s,0.215f*s,178,188,207,245);
   }
@@ -479,21 +479,21 @@ public partial class GarriBex : Script {
     int remain=startupOverlayUntil-Game.GameTime;
     // The background alpha ramps down over the last 900 ms and the text alpha over the last 700
     // ms. For example, with 450 ms left the background is at 110 and the text at 164.
-    int fadeIn=remain<900 ? Clamp((int)((remain/900f)*220),0,220) : 220;
-    int fadeOut=remain<700 ? Clamp((int)((remain/700f)*255),0,255) : 255;
+    int backgroundAlpha=remain<900 ? Clamp((int)((remain/900f)*220),0,220) : 220;
+    int textAlpha=remain<700 ? Clamp((int)((remain/700f)*255),0,255) : 255;
 
     // Very light full-screen dim. The player can still see and steer.
-    DrawPanelRect(0.5f,0.500f,1.0f,1.0f,2,4,10,Math.Min(145,fadeIn));
+    DrawPanelRect(0.5f,0.500f,1.0f,1.0f,2,4,10,Math.Min(145,backgroundAlpha));
 
     float panelW=0.760f,panelH=0.285f;
-    DrawPanelRect(0.5f,0.480f,panelW,panelH,5,9,19,Math.Min(238,fadeIn));
-    DrawPanelRect(0.5f,0.348f,panelW,0.010f,119,77,230,fadeOut);
+    DrawPanelRect(0.5f,0.480f,panelW,panelH,5,9,19,Math.Min(238,backgroundAlpha));
+    DrawPanelRect(0.5f,0.348f,panelW,0.010f,119,77,230,textAlpha);
 
-    DrawCenteredText("GARRIBEX",0.5f,0.385f,0.900f,255,255,255,fadeOut);
-    DrawCenteredText("GTA V  •  KOTH CONTROL",0.5f,0.455f,0.340f,205,190,255,fadeOut);
-    DrawCenteredText(Tr("SAFE START","INICIADO COM SEGURANÇA","INICIO SEGURO","DÉMARRAGE SÉCURISÉ"),0.5f,0.505f,0.300f,111,238,177,fadeOut);
-    DrawCenteredText("v5.4.9-R8.17.0-KOTH   •   Discord: GarriBex",0.5f,0.548f,0.275f,218,225,238,fadeOut);
-    DrawCenteredText(Tr("F5  ENABLE KOTH     •     F11  SETTINGS","F5  ATIVAR KOTH     •     F11  CONFIGURAÇÕES","F5  ACTIVAR KOTH     •     F11  AJUSTES","F5  ACTIVER KOTH     •     F11  RÉGLAGES"),0.5f,0.594f,0.255f,165,178,203,fadeOut);
+    DrawCenteredText("GARRIBEX",0.5f,0.385f,0.900f,255,255,255,textAlpha);
+    DrawCenteredText("GTA V  •  KOTH CONTROL",0.5f,0.455f,0.340f,205,190,255,textAlpha);
+    DrawCenteredText(Tr("SAFE START","INICIADO COM SEGURANÇA","INICIO SEGURO","DÉMARRAGE SÉCURISÉ"),0.5f,0.505f,0.300f,111,238,177,textAlpha);
+    DrawCenteredText("v5.4.9-R8.17.0-KOTH   •   Discord: GarriBex",0.5f,0.548f,0.275f,218,225,238,textAlpha);
+    DrawCenteredText(Tr("F5  ENABLE KOTH     •     F11  SETTINGS","F5  ATIVAR KOTH     •     F11  CONFIGURAÇÕES","F5  ACTIVAR KOTH     •     F11  AJUSTES","F5  ACTIVER KOTH     •     F11  RÉGLAGES"),0.5f,0.594f,0.255f,165,178,203,textAlpha);
   }
 
   private int CountTracked(string kind){

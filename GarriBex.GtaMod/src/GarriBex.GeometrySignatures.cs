@@ -45,16 +45,16 @@ public partial class GarriBex : Script
         Prop prop = World.CreateProp(model, pos, false, false);
         if (prop == null) return null;
 
-        Vector3 right = Unit(ForwardVector());
-        Vector3 left = Unit(RightVector());
+        Vector3 forward = Unit(ForwardVector());
+        Vector3 right = Unit(RightVector());
         Vector3 up = new Vector3(0f, 0f, 1f);
         double ang = containerYawOffsetDegrees * Math.PI / 180.0;
         float c = (float)Math.Cos(ang);
         float s = (float)Math.Sin(ang);
         // Yaw offset rotates the ramp axes in the horizontal plane. The up vector stays vertical,
         // so flat pieces never tilt with the ramp slope.
-        Vector3 u = Unit(right * c + left * s);
-        Vector3 v = Unit(left * c - right * s);
+        Vector3 u = Unit(forward * c + right * s);
+        Vector3 v = Unit(right * c - forward * s);
         Vector3 modelForward = measuredLongAxisIsX ? v * -1f : u;
         Vector3 modelRight = measuredLongAxisIsX ? u : v;
         SetEntityBasisCentered(prop, model, pos, modelForward, modelRight, up);

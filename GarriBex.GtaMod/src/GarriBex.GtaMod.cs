@@ -369,12 +369,12 @@ public partial class GarriBex : Script
                     useRoll = -rampAngleDegrees + pitchOffset;
                     velocity = Vector3.Zero;
                 }
-                Prop p2 = World.CreateProp(model, spawnPos, false, false);
-                if (p2 != null)
+                Prop prop = World.CreateProp(model, spawnPos, false, false);
+                if (prop != null)
                 {
-                    try { p2.Rotation = new Vector3(useRoll, 0f, useHeading); } catch { }
-                    p2.Velocity = velocity; Track(p2, "prop", lifetime, SpawnSourceLabel(p, index), SpawnSourceEvent(p));
-                    ConfigureSpawnPresentation(p2, p, kind == "obstacle" && GetBool(p, "obstacleStatic", true));
+                    try { prop.Rotation = new Vector3(useRoll, 0f, useHeading); } catch { }
+                    prop.Velocity = velocity; Track(prop, "prop", lifetime, SpawnSourceLabel(p, index), SpawnSourceEvent(p));
+                    ConfigureSpawnPresentation(prop, p, kind == "obstacle" && GetBool(p, "obstacleStatic", true));
                 }
             }
             return true;

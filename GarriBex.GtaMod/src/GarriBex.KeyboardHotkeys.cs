@@ -165,7 +165,7 @@ public partial class GarriBex
             {
                 try
                 {
-                    ToggleKothModeR6();
+                    ToggleKothMode();
                 }
                 catch (Exception ex)
                 {
@@ -696,8 +696,7 @@ public partial class GarriBex
     private void CycleViewerProfileEffect(int delta)
     {
         string[] values = new string[] { MODE_NONE, "outline", "shadow", "glow" };
-        string current = ViewerProfileEffectValue();
-        int index = Array.IndexOf(values, current);
+        int index = Array.IndexOf(values, ViewerProfileEffectValue());
         // An unknown effect is treated as "outline" (index 1), not as MODE_NONE, before stepping.
         if (index < 0) index = 1;
         index = (index + delta + values.Length) % values.Length;
@@ -706,8 +705,7 @@ public partial class GarriBex
     private void CycleViewerProfileColorMode(int delta)
     {
         string[] values = new string[] { "user", "random", "single" };
-        string current = ViewerProfileColorModeValue();
-        int index = Array.IndexOf(values, current);
+        int index = Array.IndexOf(values, ViewerProfileColorModeValue());
         // An unknown color mode is treated as "user" (index 0) before stepping.
         if (index < 0) index = 0;
         index = (index + delta + values.Length) % values.Length;

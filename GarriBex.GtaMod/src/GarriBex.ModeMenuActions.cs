@@ -205,8 +205,8 @@ public partial class GarriBex : Script
             else if (c == 2 && i == 4) QueueModeAction("mode.syndicate.repair", F11ModeParams("", ""));
             else if (c == 2 && i >= 5 && i <= 8) { syndicatePlayerRole = i == 5 ? "gang1" : i == 6 ? "gang2" : i == 7 ? "police" : "neutral"; ApplySyndicatePlayerParticipation(); RefreshSyndicateBlips(true); MarkMenuSettingChanged(); }
             else if (c == 2 && (i == 9 || i == 10)) { Dictionary<string, object> fill = F11ModeParams(i == 10 ? syndicateGang2Model : syndicateDefaultModel, i == 10 ? syndicateGang2Weapon : syndicateDefaultWeapon); fill["team"] = i == 10 ? 2 : 1; QueueModeAction("mode.syndicate.member", fill); }
-            else if (c == 3 && i == 1) { Dictionary<string, object> policeModel = F11ModeParams(syndicatePoliceModel, ""); policeModel["amount"] = 1; QueueModeAction("mode.syndicate.police", policeModel); }
-            else if (c == 3 && i == 2) { Dictionary<string, object> obstacle = F11ModeParams("prop_mp_ramp_02", ""); QueueModeAction("mode.syndicate.obstacle", obstacle); }
+            else if (c == 3 && i == 1) { Dictionary<string, object> policeParams = F11ModeParams(syndicatePoliceModel, ""); policeParams["amount"] = 1; QueueModeAction("mode.syndicate.police", policeParams); }
+            else if (c == 3 && i == 2) QueueModeAction("mode.syndicate.obstacle", F11ModeParams("prop_mp_ramp_02", ""));
             else if (c == 3 && i == 3) { Dictionary<string, object> removeCar = F11ModeParams("", ""); removeCar["amount"] = 1; QueueModeAction("mode.syndicate.removeVehicle", removeCar); }
             else if (c == 3 && i == 4) ClearModeEntities();
             else if (c == 5 && i == 2) { RequestRuntimeSave("F11-modes"); menuDirty = false; }

@@ -195,13 +195,13 @@ public partial class GarriBex : Script
         // At the fighter cap the request counts as handled and is dropped, not retried.
         if (CountAlive(orbitFighters) >= orbitMaxFighters) return true;
         string model = SafeModeModel(GetString(q.Params, "model", orbitDefaultModel), orbitDefaultModel);
-        Model hash;
-        if (!TryLoadModeModel(model, out hash)) return false;
+        Model loaded;
+        if (!TryLoadModeModel(model, out loaded)) return false;
         try
         {
             float heading;
             Vector3 position = NextOrbitSpawnPosition(out heading);
-            Ped ped = World.CreatePed(hash, position, heading);
+            Ped ped = World.CreatePed(loaded, position, heading);
             // A failed CreatePed also counts as handled, so it is not retried.
             if (ped == null) return true;
             ConfigureModePed(ped, GetInt(q.Params, "health", orbitHealth), orbitArmor, SafeWeaponName(GetString(q.Params, "weapon", orbitDefaultWeapon), orbitDefaultWeapon), orbitAccuracy, orbitCombatAbility);
@@ -223,7 +223,7 @@ public partial class GarriBex : Script
             orbitAudioPlayed = false;
             return true;
         }
-        finally { try { hash.MarkAsNoLongerNeeded(); } catch { } }
+        finally { try { loaded.MarkAsNoLongerNeeded(); } catch { } }
     }
 
     private bool TrySpawnSyndicateMember(ModeSpawnRequest q)
@@ -234,8 +234,8 @@ public partial class GarriBex : Script
         string defaultModel = team == 2 ? syndicateGang2Model : syndicateDefaultModel;
         string defaultWeapon = team == 2 ? syndicateGang2Weapon : syndicateDefaultWeapon;
         string model = SafeModeModel(GetString(q.Params, "model", defaultModel), defaultModel);
-        Model hash;
-        if (!TryLoadModeModel(model, out hash)) return false;
+        Model loaded;
+        if (!TryLoadModeModel(model, out loaded)) return false;
         try
         {
             int teamIndex = CountAliveTeam(team);
@@ -247,7 +247,7 @@ public partial class GarriBex : Script
             float heading = HeadingToward(position, ResolveEnemyTeamCenter(team));
             // Requests collision at the spot before the ped is placed there.
             try { Function.Call(Hash.REQUEST_COLLISION_AT_COORD, position.X, position.Y, position.Z); } catch { }
-            Ped ped = World.CreatePed(hash, position, heading);
+            Ped ped = World.CreatePed(loaded, position, heading);
             if (ped == null) return true;
             string weapon = SafeWeaponName(GetString(q.Params, "weapon", defaultWeapon), defaultWeapon);
             ConfigureModePed(ped, GetInt(q.Params, "health", syndicateHealth), syndicateArmor, weapon, syndicateGangAccuracy, syndicateGangCombatAbility);
@@ -285,7 +285,7 @@ public partial class GarriBex : Script
             }
             return true;
         }
-        finally { try { hash.MarkAsNoLongerNeeded(); } catch { } }
+        finally { try { loaded.MarkAsNoLongerNeeded(); } catch { } }
     }
 
     private void ConfigureModePed(Ped ped, int health, int armor, string weapon, int accuracy = 40, int ability = 2)
@@ -349,8 +349,8 @@ public partial class GarriBex : Script
             else if (!police) configuredModel = PickModelFromPool(syndicateVehiclePool, defaultModel);
         }
         string model = SafeModeModel(configuredModel, defaultModel);
-        Model hash;
-        if (!TryLoadModeModel(model, out hash)) return false;
+        Model loaded;
+        if (!TryLoadModeModel(model, out loaded)) return false;
         try
         {
             // The slot index comes from the current list size. It sets how far back the vehicle
@@ -397,7 +397,7 @@ public partial class GarriBex : Script
             }
             catch { }
 
-            Vehicle vehicle = World.CreateVehicle(hash, spawnPosition, vehicleHeading);
+            Vehicle vehicle = World.CreateVehicle(loaded, spawnPosition, vehicleHeading);
             if (vehicle == null) return true;
 
             try
@@ -434,7 +434,7 @@ public partial class GarriBex : Script
         }
         finally
         {
-            try { hash.MarkAsNoLongerNeeded(); } catch { }
+            try { loaded.MarkAsNoLongerNeeded(); } catch { }
         }
     }
 

@@ -19,7 +19,7 @@ public partial class GarriBex : Script
             return true;
 
         Vehicle dispatchVehicle = null;
-        // -2 marks "no seat found"; -1 is the driver seat, so line 81 puts the ped in a vehicle
+        // -2 marks "no seat found"; -1 is the driver seat, so the ped is put in a vehicle below
         // only when a real seat was returned.
         int dispatchSeat = -2;
         // Vehicles are mandatory only when AlwaysVehicle is set or the spawn mode is "vehicle"; in
@@ -575,16 +575,16 @@ public partial class GarriBex : Script
 
         AttachAllyToPlayerGroup(ally);
 
-        Vehicle playerVehicle = null;
-        try { playerVehicle = ally.Ped.CurrentVehicle; } catch { }
+        Vehicle allyVehicle = null;
+        try { allyVehicle = ally.Ped.CurrentVehicle; } catch { }
 
         // The vehicle checked is the one the ally is in, not the player's.
-        if (Exists(playerVehicle))
+        if (Exists(allyVehicle))
         {
             int driver = 0;
             // Seat -1 is the driver seat; a handle of 0 means nobody is driving, so only an ally
             // who holds the wheel gets a driving task.
-            try { driver = Function.Call<int>(Hash.GET_PED_IN_VEHICLE_SEAT, playerVehicle.Handle, -1, false); } catch { }
+            try { driver = Function.Call<int>(Hash.GET_PED_IN_VEHICLE_SEAT, allyVehicle.Handle, -1, false); } catch { }
             // Retasking waits syndicateNavigationRetaskMs so a driving task is not restarted on
             // every brain tick, which would reset its route each time.
             if (driver == ally.Ped.Handle && Game.GameTime - ally.LastTaskAt >= syndicateNavigationRetaskMs)
@@ -595,18 +595,18 @@ public partial class GarriBex : Script
                     if (Exists(playerCurrentVehicle))
                     {
                         // Convoy driver: stays in its own car and follows the human driver.
-                        Function.Call(Hash.TASK_VEHICLE_FOLLOW, driver, playerVehicle.Handle, playerCurrentVehicle.Handle, syndicateNormalSpeed, 786603, Math.Max(7f, syndicateConvoySpacing));
+                        Function.Call(Hash.TASK_VEHICLE_FOLLOW, driver, allyVehicle.Handle, playerCurrentVehicle.Handle, syndicateNormalSpeed, 786603, Math.Max(7f, syndicateConvoySpacing));
                     }
                     else if ((ally.Ped.Position - player.Position).Length() > 18f)
                     {
                         // Player is on foot: convoy drives back to the player.
-                        Function.Call(Hash.TASK_VEHICLE_DRIVE_TO_COORD_LONGRANGE, driver, playerVehicle.Handle, player.Position.X, player.Position.Y, player.Position.Z, syndicateNormalSpeed, 786603, 7f);
+                        Function.Call(Hash.TASK_VEHICLE_DRIVE_TO_COORD_LONGRANGE, driver, allyVehicle.Handle, player.Position.X, player.Position.Y, player.Position.Z, syndicateNormalSpeed, 786603, 7f);
                     }
                     else
                     {
                         // Near a player on foot the ally leaves the car so the foot logic can take
                         // over next tick.
-                        Function.Call(Hash.TASK_LEAVE_VEHICLE, ally.Ped.Handle, playerVehicle.Handle, 0);
+                        Function.Call(Hash.TASK_LEAVE_VEHICLE, ally.Ped.Handle, allyVehicle.Handle, 0);
                     }
                     ally.LastTaskAt = Game.GameTime;
                 }

@@ -94,12 +94,12 @@ public partial class GarriBex : Script
             Prop item = rampProps[index];
             if (!Exists(item)) continue;
             Vector3 offset = item.Position - rampBase;
-            // survey is the prop's distance along the ramp and lateral its sideways offset, both
+            // propAlong is the prop's distance along the ramp and lateral its sideways offset, both
             // dot products of its offset from rampBase.
-            float survey = offset.X * forward.X + offset.Y * forward.Y + offset.Z * forward.Z;
+            float propAlong = offset.X * forward.X + offset.Y * forward.Y + offset.Z * forward.Z;
             float lateral = offset.X * right.X + offset.Y * right.Y + offset.Z * right.Z;
-            if (Math.Abs(survey - along) > radius || !PlacementMatches(placement, lateral)) continue;
-            nodes.Add(new RampSectionNode(item, item.Position, survey, lateral));
+            if (Math.Abs(propAlong - along) > radius || !PlacementMatches(placement, lateral)) continue;
+            nodes.Add(new RampSectionNode(item, item.Position, propAlong, lateral));
             int existingExpiry;
             hiddenSectionExpiry.TryGetValue(item.Handle, out existingExpiry);
             // Keeps the later of the stored and new expiry, so overlapping toggles only extend a
@@ -151,7 +151,7 @@ public partial class GarriBex : Script
     {
         // Launches the vehicle when the player is in one, otherwise the ped.
         Entity target = Game.Player.Character.CurrentVehicle;
-        if (target == null) target = (Entity)Game.Player.Character;
+        if (target == null) target = Game.Player.Character;
         string launchDirection = GetString(p, "direction", "above");
         Vector3 push = launchDirection == "front" ? SurfaceForwardVector() : launchDirection == "back" ? -SurfaceForwardVector() : launchDirection == "left" ? -SurfaceRightVector() : launchDirection == "right" ? SurfaceRightVector() : new Vector3(0f, 0f, 1f);
         // The force falls back to the "z" key and then to 18, is clamped to 0..80, and is added to

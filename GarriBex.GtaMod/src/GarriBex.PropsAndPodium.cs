@@ -215,8 +215,7 @@ public partial class GarriBex : Script
 
     private void BuildStartProtection()
     {
-        float spacing = FloorLaneSpacing();
-        float slotSpacing = spacing;
+        float slotSpacing = FloorLaneSpacing();
         // The start platform always has between 3 and 10 columns, whatever floorColumns is set to.
         int columns = Math.Max(3, Math.Min(10, floorColumns));
         float span = (columns - 1) * slotSpacing * 0.5f;
@@ -466,11 +465,11 @@ public partial class GarriBex : Script
         {
             // Slots 0–2 are checked against topLikers and placed on the prize side; slots 3–5 are
             // checked against topGifters and placed on the money side.
-            bool gifter = slot < 3;
+            bool liker = slot < 3;
             int rank = (slot % 3) + 1;
-            if (gifter && rank > topLikers.Count) continue;
-            if (!gifter && rank > topGifters.Count) continue;
-            float side = gifter ? offsets[rank - 1] : moneyOffsets[rank - 1];
+            if (liker && rank > topLikers.Count) continue;
+            if (!liker && rank > topGifters.Count) continue;
+            float side = liker ? offsets[rank - 1] : moneyOffsets[rank - 1];
             Vector3 spawnPos = podiumBase + RightVector() * side;
             bool rankStageSpawned = rank == 1 && SpawnRankOneStage(spawnPos - ForwardVector() * 0.08f);
             Model model = new Model(RandomPodiumPedModel());

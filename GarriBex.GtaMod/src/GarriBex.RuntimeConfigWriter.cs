@@ -272,7 +272,7 @@ public partial class GarriBex : Script
                 else File.Move(tmp, path);
                 lastSaveCompletedGeneration = request.Generation;
                 lastSaveError = "";
-                if (NotifySaveCompletion(request.Reason)) QueueNotification("~g~GarriBex:~w~ " + request.Reason + Tr(" saved safely.", " salvo com segurança.", " guardado de forma segura.", " enregistré en toute sécurité."));
+                if (ShouldNotifySaveCompletion(request.Reason)) QueueNotification("~g~GarriBex:~w~ " + request.Reason + Tr(" saved safely.", " salvo com segurança.", " guardado de forma segura.", " enregistré en toute sécurité."));
             }
             catch (Exception ex)
             {
@@ -442,8 +442,7 @@ public partial class GarriBex : Script
     void AddScreenFeed(List<ScreenFeedEntry> list, string text, ScreenDisplayConfig cfg, int r, int g, int b) {
         if (cfg == null || string.IsNullOrWhiteSpace(text)) return;
         int duration = cfg.DurationMs <= 0 ? 6000 : cfg.DurationMs;
-        string safe = SafeMessage(text);
-        list.Insert(0, new ScreenFeedEntry(safe, Game.GameTime + duration, r, g, b));
+        list.Insert(0, new ScreenFeedEntry(SafeMessage(text), Game.GameTime + duration, r, g, b));
         while (list.Count > 7) list.RemoveAt(list.Count - 1);
     }
 

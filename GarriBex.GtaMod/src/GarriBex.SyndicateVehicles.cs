@@ -764,18 +764,18 @@ public partial class GarriBex : Script
                 ModePed target = NearestAliveModePed(officer.Ped.Position, syndicateMembers, null);
                 // Officers chase the nearest live gang member and fall back to the player only
                 // when no member is left and the player may be hunted.
-                Ped fallback = target == null && playerHuntable ? player : (target != null ? target.Ped : null);
-                if (fallback != null)
+                Ped chaseTarget = target == null && playerHuntable ? player : (target != null ? target.Ped : null);
+                if (chaseTarget != null)
                 {
                     try
                     {
-                        if ((fallback.Position - officer.Ped.Position).Length() <= syndicateEncounterDistance)
+                        if ((chaseTarget.Position - officer.Ped.Position).Length() <= syndicateEncounterDistance)
                         {
-                            Function.Call(Hash.TASK_COMBAT_PED, officer.Ped.Handle, fallback.Handle, 0, 16);
+                            Function.Call(Hash.TASK_COMBAT_PED, officer.Ped.Handle, chaseTarget.Handle, 0, 16);
                         }
                         else if (Game.GameTime - officer.LastTaskAt >= syndicateNavigationRetaskMs)
                         {
-                            Function.Call(Hash.TASK_GO_STRAIGHT_TO_COORD, officer.Ped.Handle, fallback.Position.X, fallback.Position.Y, fallback.Position.Z, 3.3f, syndicateNavigationRetaskMs + 900, HeadingToward(officer.Ped.Position, fallback.Position), 2f);
+                            Function.Call(Hash.TASK_GO_STRAIGHT_TO_COORD, officer.Ped.Handle, chaseTarget.Position.X, chaseTarget.Position.Y, chaseTarget.Position.Z, 3.3f, syndicateNavigationRetaskMs + 900, HeadingToward(officer.Ped.Position, chaseTarget.Position), 2f);
                             officer.LastTaskAt = Game.GameTime;
                         }
                     }

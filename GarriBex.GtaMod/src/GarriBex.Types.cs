@@ -69,7 +69,7 @@ public partial class GarriBex : Script {
   public int Index; public string Name; public float Length; public string Profile; public bool Enabled; public float Start; public float End;
   public readonly List<TrackSectionRuntime> Sections=new List<TrackSectionRuntime>();
  }
- class TrackSectionRuntime { public string xName; public float LocalStart; public float LocalEnd; public string Mode; public float Wave; public bool Enabled; public float Start; public float End; public int Phase; }
+ class TrackSectionRuntime { public string Name; public float LocalStart; public float LocalEnd; public string Mode; public float Wave; public bool Enabled; public float Start; public float End; public int Phase; }
  class ScreenDisplayConfig {
   public string Id; public string Name; public bool Enabled; public float X; public float Y; public float Scale; public int DurationMs;
   public ScreenDisplayConfig(string id,string name,bool enabled,float x,float y,float scale,int durationMs){ Id=id; Name=name; Enabled=enabled; X=x; Y=y; Scale=scale; DurationMs=durationMs; }

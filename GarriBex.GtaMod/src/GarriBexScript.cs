@@ -18,12 +18,12 @@ public partial class GarriBex : Script
         if (!Exists(gangVehicle))
             gangVehicle = FirstGangVehicleWithDriver();
 
-        ModePed gangDriver = FirstAlive(syndicateMembers);
+        ModePed firstGangMember = FirstAlive(syndicateMembers);
         // With no live gang member, a player on a gang team becomes the chase target on foot;
         // otherwise the first live member is used.
-        Ped gangPed = (gangDriver == null && PlayerParticipatesInSyndicate() && PlayerSyndicateTeam() > 0)
+        Ped gangPed = (firstGangMember == null && PlayerParticipatesInSyndicate() && PlayerSyndicateTeam() > 0)
             ? Game.Player.Character
-            : (gangDriver == null ? null : gangDriver.Ped);
+            : (firstGangMember == null ? null : firstGangMember.Ped);
         // An independent player (team 0) on foot gets no police seating at all; police cars only
         // drive or wander in that case.
         bool playerIndependent = PlayerParticipatesInSyndicate() && PlayerSyndicateTeam() == 0 && !Exists(Game.Player.Character.CurrentVehicle);
@@ -326,8 +326,7 @@ public partial class GarriBex : Script
 
     private Vector3 ResolveEnemyTeamCenter(int team)
     {
-        int other = team == 1 ? 2 : 1;
-        return ResolveTeamSpawnCenter(other);
+        return ResolveTeamSpawnCenter(team == 1 ? 2 : 1);
     }
 
     private Vector3 ResolveClosestGangCenter(Vector3 from)

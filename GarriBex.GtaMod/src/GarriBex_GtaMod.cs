@@ -256,7 +256,7 @@ public partial class GarriBex : Script
                 return;
             }
             // Both branches stop the current mode. Starting KOTH while KOTH runs restarts it
-            // instead of toggling it off; ToggleKothModeR6 handles the toggle.
+            // instead of toggling it off; ToggleKothMode handles the toggle.
             if (activeMode == clean)
             {
                 StopActiveGameplayMode(false);
@@ -312,7 +312,7 @@ public partial class GarriBex : Script
         if (previous != MODE_NONE) SendEvent("MODE_STOPPED", previous);
     }
 
-    private void ToggleKothModeR6()
+    private void ToggleKothMode()
     {
         if (activeMode == MODE_KOTH)
         {
@@ -433,21 +433,21 @@ public partial class GarriBex : Script
     private void BuildSyndicateSpawnAnchors()
     {
         Vector3 center = modeCenter;
-        Vector3 slow = HeadingForward(Game.Player.Character == null ? 0f : Game.Player.Character.Heading);
+        Vector3 forward = HeadingForward(Game.Player.Character == null ? 0f : Game.Player.Character.Heading);
         // The lateral vector is the forward vector rotated 90° in the ground plane.
-        Vector3 lateral = new Vector3(slow.Y, -slow.X, 0f);
+        Vector3 lateral = new Vector3(forward.Y, -forward.X, 0f);
         float lateralOffset = syndicateGangSpawnSeparation * 0.5f;
         // When the player joins a gang, that gang spawns 28 m to the side and the rival sits the
         // full separation ahead or behind, so the player is not dropped between the two.
         if (syndicatePlayerRole == "gang1")
         {
             syndicateGang1Anchor = RoadAnchor(center - lateral * 28f);
-            syndicateGang2Anchor = RoadAnchor(center + slow * syndicateGangSpawnSeparation);
+            syndicateGang2Anchor = RoadAnchor(center + forward * syndicateGangSpawnSeparation);
         }
         else if (syndicatePlayerRole == "gang2")
         {
             syndicateGang2Anchor = RoadAnchor(center + lateral * 28f);
-            syndicateGang1Anchor = RoadAnchor(center - slow * syndicateGangSpawnSeparation);
+            syndicateGang1Anchor = RoadAnchor(center - forward * syndicateGangSpawnSeparation);
         }
         else
         {
@@ -458,7 +458,7 @@ public partial class GarriBex : Script
         }
         // A police player gets the police 32 m behind; otherwise the configured police distance is
         // used.
-        syndicatePoliceAnchor = syndicatePlayerRole == "police" ? RoadAnchor(center - slow * 32f) : RoadAnchor(center - slow * syndicatePoliceSpawnDistance);
+        syndicatePoliceAnchor = syndicatePlayerRole == "police" ? RoadAnchor(center - forward * 32f) : RoadAnchor(center - forward * syndicatePoliceSpawnDistance);
         syndicateAnchorsReady = true;
     }
 
