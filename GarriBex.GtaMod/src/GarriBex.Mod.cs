@@ -41,7 +41,7 @@ public partial class GarriBex : Script
 
                 // HELLO is the first line on each new connection and carries the current token, so
                 // a token changed by REKEY is used on the next connect.
-                writer.WriteLine(MiniJson.Stringify(new Dictionary<string,object>{{"type","HELLO"},{"token",token},{"protocolVersion","8"},{"modVersion",MOD_VERSION},{"transport","tcp-loopback"},{"host",bridgeHost},{"port",bridgePort}}));
+                writer.WriteLine(MiniJson.Stringify(new Dictionary<string,object>{{"type","HELLO"},{"token",token},{"protocolVersion",PROTOCOL_VERSION},{"modVersion",MOD_VERSION},{"transport","tcp-loopback"},{"host",bridgeHost},{"port",bridgePort}}));
                 bridgeState = "AUTHENTICATING";
                 string line;
                 // The loop also ends when ReadLine returns null, which happens when the studio

@@ -432,8 +432,7 @@ public partial class GarriBex : Script
         float checkpointDistance = index * rampSpacing / cosAngle;
         while (checkpointDistance > 0f && IsVehicleTrackGap(checkpointDistance, SurfaceRowStep() * .6f)) checkpointDistance = Math.Max(0f, checkpointDistance - SurfaceRowStep());
         // The player respawns 3 m above the surface point.
-        Vector3 checkpointPoint = RampSurfacePoint(checkpointDistance, 3f);
-        TeleportPlayer(checkpointPoint); state = "RUNNING"; PrepareKothPlayer();
+        TeleportPlayer(RampSurfacePoint(checkpointDistance, 3f)); state = "RUNNING"; PrepareKothPlayer();
         SendEvent("RESPAWN_CHECKPOINT", "Player voltou ao checkpoint " + lastCheckpoint.ToString());
     }
 

@@ -136,14 +136,14 @@ public partial class GarriBex : Script
         void ApplyKothOnFootWeapon(Ped ped) {
             try {
                 string weapon = SafeWeaponName(onFootWeapon, "WEAPON_CARBINERIFLE");
-                int hash = unchecked((int)Game.GenerateHash(weapon));
+                int hash = Game.GenerateHash(weapon);
                 Function.Call(Hash.GIVE_WEAPON_TO_PED, ped.Handle, hash, onFootWeaponAmmo, false, true);
                 bool owned = false;
                 // If the requested weapon was not granted, the carbine rifle is given instead.
                 try { owned = Function.Call<bool>(Hash.HAS_PED_GOT_WEAPON, ped.Handle, unchecked((uint)hash), false); } catch { }
                 if (!owned) {
                     weapon = "WEAPON_CARBINERIFLE";
-                    hash = unchecked((int)Game.GenerateHash(weapon));
+                    hash = Game.GenerateHash(weapon);
                     Function.Call(Hash.GIVE_WEAPON_TO_PED, ped.Handle, hash, onFootWeaponAmmo, false, true);
                 }
                 Function.Call(Hash.SET_PED_AMMO, ped.Handle, hash, onFootWeaponAmmo);
@@ -170,7 +170,7 @@ public partial class GarriBex : Script
             else components = new string[] { "COMPONENT_CARBINERIFLE_CLIP_02", "COMPONENT_AT_AR_FLSH", "COMPONENT_AT_SCOPE_MEDIUM", "COMPONENT_AT_AR_SUPP", "COMPONENT_AT_AR_AFGRIP" };
             for (int i = 0; i < components.Length; i++) {
                 try {
-                    int componentHash = unchecked((int)Game.GenerateHash(components[i]));
+                    int componentHash = Game.GenerateHash(components[i]);
                     // Each component is applied only if the weapon accepts it; one failure does
                     // not stop the rest.
                     if (Function.Call<bool>(Hash.DOES_WEAPON_TAKE_WEAPON_COMPONENT, weaponHash, componentHash)) Function.Call(Hash.GIVE_WEAPON_COMPONENT_TO_PED, ped.Handle, weaponHash, componentHash);
