@@ -198,7 +198,7 @@ public partial class GarriBex : Script
         int duration = Clamp(GetInt(p, "durationMs", 8000), 500, 30000);
         // Each barrier's shift is saved, so the timed restore takes back only the shift made by
         // this effect, even when other moves overlap.
-        List<Tuple<Prop, Vector3>> old = new List<Tuple<Prop, Vector3>>();
+        List<Tuple<Prop, Vector3>> shifts = new List<Tuple<Prop, Vector3>>();
         foreach (Prop barrier in movableBarriers)
         {
             if (!Exists(barrier)) continue;
@@ -208,7 +208,7 @@ public partial class GarriBex : Script
             // them apart.
             float side = (rel.X * RightVector().X + rel.Y * RightVector().Y) < 0f ? 1f : -1f;
             Vector3 shift = RightVector() * (side * amount);
-            old.Add(Tuple.Create(barrier, shift));
+            shifts.Add(Tuple.Create(barrier, shift));
             // The barrier is unfrozen only for the move and then frozen again, so it keeps its new
             // place.
             Function.Call(Hash.FREEZE_ENTITY_POSITION, barrier.Handle, false);
@@ -217,7 +217,7 @@ public partial class GarriBex : Script
         }
         AddTimedEffect(new TimedEffect(Game.GameTime + duration, () =>
         {
-            foreach (Tuple<Prop, Vector3> item in old)
+            foreach (Tuple<Prop, Vector3> item in shifts)
             {
                 if (!Exists(item.Item1)) continue;
                 Function.Call(Hash.FREEZE_ENTITY_POSITION, item.Item1.Handle, false);
