@@ -366,8 +366,8 @@ public sealed class ModManager
     }
 
     /// <summary>
-    /// Keys read by the mod's LoadConfig, named as GarriBex.RuntimeConfigWriter.cs writes them, with the RampSettings
-    /// property that feeds each one.
+    /// Keys read by the mod's LoadConfig, named as GarriBex.RuntimeConfigWriter.cs writes them,
+    /// with the RampSettings property that feeds each one.
     /// </summary>
     private static IEnumerable<(string Key, object Value)> RampEntries(RampSettings s) => new (string, object)[]
     {
