@@ -163,6 +163,8 @@ public partial class GarriBex : Script
             containerWidthMeters.ToString("R", CultureInfo.InvariantCulture),
             containerHeightMeters.ToString("R", CultureInfo.InvariantCulture),
             sideWallRows.ToString(CultureInfo.InvariantCulture),
+            trackGuardRails.ToString(),
+            rampEntityBudget.ToString(CultureInfo.InvariantCulture),
             sideWallLeanDegrees.ToString("R", CultureInfo.InvariantCulture),
             sideWallInset.ToString("R", CultureInfo.InvariantCulture),
             centerProtectionEvery.ToString(CultureInfo.InvariantCulture),

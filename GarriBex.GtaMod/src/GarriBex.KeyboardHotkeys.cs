@@ -13,14 +13,14 @@ using System.Windows.Forms;
 
 public partial class GarriBex
 {
-    private void PlayAnimationPreset(string preset)
+    private bool PlayAnimationPreset(string preset)
     {
         try
         {
             Ped player = Game.Player.Character;
             // Scenarios are not started while the player is in a vehicle. The current animation is
             // stopped first so scenarios do not stack.
-            if (player == null || player.CurrentVehicle != null) return;
+            if (player == null || player.CurrentVehicle != null) return false;
             StopPlayerAnimation();
             string scenario;
             // A null preset becomes an empty string, and the match ignores case. Unknown names
@@ -52,8 +52,9 @@ public partial class GarriBex
             // The scenario starts where the player stands. Any error from the native call is
             // swallowed, so a bad scenario name is silently ignored.
             Function.Call(Hash.TASK_START_SCENARIO_IN_PLACE, player.Handle, scenario, 0, true);
+            return true;
         }
-        catch {}
+        catch { return false; }
     }
 
     /// <summary>
@@ -85,11 +86,9 @@ public partial class GarriBex
             }
             else
             {
-                PlayAnimationPreset(slot.Preset);
-                // The key is stored after the play call. It is stored even when
-                // PlayAnimationPreset returns early (player in a vehicle), so the next press of
-                // this key only cancels.
-                activeAnimationKey = key;
+                // The key is stored only when the animation started, so a press in a vehicle
+                // leaves the next press of this key free to play it.
+                if (PlayAnimationPreset(slot.Preset)) activeAnimationKey = key;
             }
             return true;
         }

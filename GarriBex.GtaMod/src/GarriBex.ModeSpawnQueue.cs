@@ -183,8 +183,9 @@ public partial class GarriBex : Script
                 ? (float)random.NextDouble() * Math.Max(2f, orbitSpawnRadius)
                 : 2f + ((float)random.NextDouble() * Math.Max(1f, orbitSpawnRadius - 2f));
         }
-        // Adding 180 degrees points the fighter back toward the center.
-        heading = NormalizeHeading(angle * 180f / (float)Math.PI + 180f);
+        // A heading h faces (-sin h, cos h), so adding 90 degrees points the fighter back toward
+        // the center.
+        heading = NormalizeHeading(angle * 180f / (float)Math.PI + 90f);
         // Spawns 1 unit above the center height.
         return modeCenter + new Vector3((float)Math.Cos(angle) * spawnRadius, (float)Math.Sin(angle) * spawnRadius, 1f);
     }

@@ -51,6 +51,7 @@ public partial class GarriBex : Script
         Dictionary<string, object> wave = new Dictionary<string, object>();
         // New dynamic waves are centred 8% of the course ahead of the player.
         wave["centerPercent"] = CurrentRampProgressPercent() + 8f;
+        wave["centerMode"] = "fixed";
         wave["amplitude"] = dynamicWaveAmplitudeMeters;
         wave["speed"] = dynamicWaveSpeed;
         wave["waveCount"] = dynamicWaveCount;

@@ -586,6 +586,7 @@ public partial class GarriBex : Script
         syndicateCameraRenderedFocus = Vector3.Zero;
         syndicateCameraFocusAt = 0;
         syndicateCameraCycle = 0;
+        syndicateHelicopterDispatched = false;
         // Cleared so spawn anchors are rebuilt on the next centre lookup.
         syndicateAnchorsReady = false;
         lastSyndicateBlipRefreshAt = 0;

@@ -74,7 +74,7 @@ public partial class GarriBex : Script {
             // the play and stop actions.
             if (item == 1) { shortcut.Enabled = !shortcut.Enabled; MarkMenuSettingChanged(); }
             else if (item == 3) { waitingAnimationKeyCapture = true; waitingCancelKeyCapture = false; QueueNotification("~b~GarriBex:~w~ " + Tr("press the desired key now. ESC cancels.", "pressione agora a tecla desejada. ESC cancela.", "pulsa ahora la tecla deseada. ESC cancela.", "appuyez maintenant sur la touche souhaitée. ESC annule.")); }
-            else if (item == 4) { PlayAnimationPreset(shortcut.Preset); activeAnimationKey = shortcut.Key; }
+            else if (item == 4) { if (PlayAnimationPreset(shortcut.Preset)) activeAnimationKey = shortcut.Key; }
             else if (item == 5) StopPlayerAnimation();
             else if (item == 6) { waitingCancelKeyCapture = true; waitingAnimationKeyCapture = false; QueueNotification("~b~GarriBex:~w~ " + Tr("press the global cancel key. ESC cancels.", "pressione a tecla global de cancelar. ESC cancela.", "pulsa la tecla global de cancelar. ESC cancela.", "appuyez sur la touche globale d’annulation. ESC annule.")); }
             else ChangeCategoryItem(1);

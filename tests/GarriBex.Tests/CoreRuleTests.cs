@@ -59,12 +59,32 @@ public class CoreRuleTests
     [Fact]
     public async Task Timer_event_fires_only_its_own_timer_rule()
     {
-        var timer = new EventRule { Trigger = RuleTriggerType.Timer, TriggerKey = "30", Threshold = 30, Actions = [new RuleActionDefinition()] };
-        var other = new EventRule { Trigger = RuleTriggerType.Timer, TriggerKey = "30", Threshold = 30, Actions = [new RuleActionDefinition()] };
+        var timer = new EventRule { Trigger = RuleTriggerType.Timer, Threshold = 5, Actions = [new RuleActionDefinition()] };
+        var other = new EventRule { Trigger = RuleTriggerType.Timer, Threshold = 60, Actions = [new RuleActionDefinition()] };
         var tick = new LiveEvent { Type = LiveEventType.Timer, RawType = timer.Id, User = new LiveUser { Id = "timer" } };
 
         var executions = await new RuleEngine().ProcessAsync(tick, [timer, other], (_, _) => Task.CompletedTask);
 
         Assert.Same(timer, Assert.Single(executions).Rule);
+    }
+
+    [Fact]
+    public async Task Sequential_action_waits_for_the_parallel_group_and_each_copy_keeps_its_settings()
+    {
+        var spawn = new RuleActionDefinition { Action = "vehicle.spawn", Parallel = true, DelayMs = 300 };
+        var wave = new RuleActionDefinition { Action = "ramp.wave.pulse", WaveShape = "ripple", ProjectileIntervalMs = 600 };
+        var rule = new EventRule { Trigger = RuleTriggerType.Gift, Actions = [spawn, wave] };
+        var sent = new List<RuleActionDefinition>();
+
+        await new RuleEngine().ProcessAsync(Gift(), [rule], (action, _) =>
+        {
+            lock (sent) sent.Add(action);
+            return Task.CompletedTask;
+        });
+
+        // The spawn's delay holds the sequential wave back, so the spawn goes out first.
+        Assert.Equal(["vehicle.spawn", "ramp.wave.pulse"], sent.Select(x => x.Action));
+        Assert.Equal("ripple", sent[1].WaveShape);
+        Assert.Equal(600, sent[1].ProjectileIntervalMs);
     }
 }

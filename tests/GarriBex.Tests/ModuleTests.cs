@@ -91,7 +91,7 @@ public sealed class ModuleTests : IAsyncLifetime
     [Fact]
     public async Task Minigame_join_adds_player_and_gift_runs_its_action_in_snapshot_and_overlay()
     {
-        await SaveAsync("minigames:snakes", Rule("join", "Join", "mini.spawn", 0), Rule("rose", "Gift", "mini.mass", 60));
+        await SaveAsync("minigames:snakes", Rule("join", "Join", "mini.spawn", 0), Rule("rose", "Gift", "mini.mass", 60), Rule("coins", "CoinRange", "mini.speed", 1));
         _modules.Select("minigames:snakes", reset: true);
         _modules.Post(Event(LiveEventType.Join, "ana"));
         await UntilAsync(() => Snapshot(_modules, "minigames:snakes"), s => Has(s.GetProperty("players"), "name", "ana"));
@@ -106,6 +106,11 @@ public sealed class ModuleTests : IAsyncLifetime
         var served = await FetchStateAsync("minigames:snakes");
         Assert.Equal("minigames:snakes", served.GetProperty("scope").GetString());
         Assert.True(Has(served.GetProperty("players"), "name", "ana"));
+
+        // A coin-range trigger is tested with a gift of its lowest coin value.
+        _modules.TestRule("minigames:snakes", "minigames:snakes/coins");
+        snapshot = await UntilAsync(() => Snapshot(_modules, "minigames:snakes"), s => Has(s.GetProperty("notices"), "user", "Viewer Teste"));
+        Assert.True(Has(snapshot.GetProperty("notices"), "user", "Viewer Teste"));
     }
 
     [Fact]

@@ -106,24 +106,22 @@ public sealed class RuleEngine
                 // Cancellation is checked between actions, so later actions of a plan do not start
                 // once cancelled.
                 cancellationToken.ThrowIfCancellationRequested();
-                var task = ExecuteActionPlanAsync(action, evt, plan.times, actionExecutor, cancellationToken);
                 if (action.Parallel)
                 {
-                    parallel.Add(task);
+                    parallel.Add(ExecuteActionPlanAsync(action, evt, plan.times, actionExecutor, cancellationToken));
                 }
                 else
                 {
                     // A sequential action first waits for all parallel actions started before it,
-                    // so parallel runs form groups that sequential steps separate. Each task is
-                    // already started when created, so a sequential action starts alongside the
-                    // running parallel ones and only its completion is awaited in order.
+                    // so parallel runs form groups that sequential steps separate. Its task is
+                    // created only after that wait, so it starts once the group has finished.
                     if (parallel.Count > 0)
                     {
                         await Task.WhenAll(parallel).ConfigureAwait(false);
                         parallel.Clear();
                     }
 
-                    await task.ConfigureAwait(false);
+                    await ExecuteActionPlanAsync(action, evt, plan.times, actionExecutor, cancellationToken).ConfigureAwait(false);
                 }
             }
 
@@ -240,7 +238,20 @@ public sealed class RuleEngine
             SpawnPitchDegrees = a.SpawnPitchDegrees,
             SpawnAngleVarianceDegrees = a.SpawnAngleVarianceDegrees,
             SpawnLongitudinalJitterMeters = a.SpawnLongitudinalJitterMeters,
-            SpawnLateralJitterMeters = a.SpawnLateralJitterMeters
+            SpawnLateralJitterMeters = a.SpawnLateralJitterMeters,
+            SpawnAnchor = a.SpawnAnchor,
+            SpawnDistanceMeters = a.SpawnDistanceMeters,
+            EffectStyle = a.EffectStyle,
+            EffectScale = a.EffectScale,
+            DespawnEffect = a.DespawnEffect,
+            ObstacleStatic = a.ObstacleStatic,
+            WaveCenterMode = a.WaveCenterMode,
+            WaveWidthMeters = a.WaveWidthMeters,
+            WaveShape = a.WaveShape,
+            WaveDirection = a.WaveDirection,
+            ProjectileSpreadMeters = a.ProjectileSpreadMeters,
+            ProjectileIntervalMs = a.ProjectileIntervalMs,
+            ProjectileHomingStrength = a.ProjectileHomingStrength
         };
     }
 
@@ -314,7 +325,7 @@ public sealed class RuleEngine
             RuleTriggerType.Subscribe => evt.Type == LiveEventType.Subscribe,
             RuleTriggerType.Join => evt.Type == LiveEventType.Join,
             RuleTriggerType.CoinRange => evt.Type == LiveEventType.Gift && evt.Gift is not null && evt.Gift.Coins >= rule.CoinMin && evt.Gift.Coins <= rule.CoinMax,
-            RuleTriggerType.Timer => evt.Type == LiveEventType.Timer && (string.IsNullOrWhiteSpace(rule.TriggerKey) || string.Equals(evt.RawType, rule.Id, StringComparison.OrdinalIgnoreCase)),
+            RuleTriggerType.Timer => evt.Type == LiveEventType.Timer && (string.IsNullOrWhiteSpace(evt.RawType) || string.Equals(evt.RawType, rule.Id, StringComparison.OrdinalIgnoreCase)),
             _ => false
         };
 

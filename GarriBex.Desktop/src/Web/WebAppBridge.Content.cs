@@ -35,7 +35,7 @@ public sealed partial class WebAppBridge
     private async Task<object> MoveRuleAsync(string id, int delta)
     {
         EnsureAuthorized();
-        var rules = (await _services.Database.GetRulesAsync()).OrderBy(r => r.SortOrder).ToList();
+        var rules = (await _services.Database.GetRulesAsync()).OrderBy(r => r.SortOrder).ThenBy(r => r.Id, StringComparer.OrdinalIgnoreCase).ToList();
         var index = rules.FindIndex(r => r.Id == id);
         // Only the sign of delta counts, so the rule moves at most one position per call whatever
         // the magnitude; a delta of 0 makes target equal index and the swap is a no-op, though

@@ -476,9 +476,11 @@ public sealed partial class WebAppBridge : IDisposable
         _services.Overlay.SetGiftBrlRate(rate);
 
         // The cloud save gets 3 s. Local settings and the overlay rate are already updated, so ok
-        // stays true even if the cloud call fails.
+        // stays true even if the cloud call fails or times out.
         using var cloudTimeout = new CancellationTokenSource(TimeSpan.FromSeconds(3));
-        var cloudOk = await _services.Cloud.SaveStreamerProfileAsync(username, rate, cloudTimeout.Token);
+        var cloudOk = false;
+        try { cloudOk = await _services.Cloud.SaveStreamerProfileAsync(username, rate, cloudTimeout.Token); }
+        catch (OperationCanceledException) when (cloudTimeout.IsCancellationRequested) { }
         await _services.CloudSync.QueuePushAsync();
         return new
         {

@@ -358,7 +358,7 @@ public sealed class GarriBexRuntime : IAsyncDisposable
                     return;
                 }
                 ActionExecuting?.Invoke(action, source);
-                if (!string.IsNullOrWhiteSpace(action.MediaUrl))
+                if (action.MediaEnabled && !string.IsNullOrWhiteSpace(action.MediaUrl))
                     await _overlay.BroadcastCustomAsync("media", new
                     {
                         user = source.User,

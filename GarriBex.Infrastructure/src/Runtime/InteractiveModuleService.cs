@@ -173,9 +173,9 @@ public sealed class InteractiveModuleService : IAsyncDisposable
             // Only rules within the first TriggerLimit entries can be tested, matching what the
             // worker would actually evaluate.
             var rule = _configs[scope].Rules.Take(Math.Max(0, TriggerLimit())).FirstOrDefault(x => x.Id == id && x.Enabled) ?? throw new ArgumentException("Gatilho indisponível ou bloqueado.");
-            // Likes and DeadFans map to event types whose names differ; every other trigger
-            // must share its name with a LiveEventType or Enum.Parse throws.
-            var type = rule.Trigger == RuleTriggerType.Likes ? LiveEventType.Like : rule.Trigger == RuleTriggerType.DeadFans ? LiveEventType.DeadFan : Enum.Parse<LiveEventType>(rule.Trigger.ToString());
+            // Likes and DeadFans map to event types whose names differ and CoinRange tests as a
+            // Gift; every other trigger must share its name with a LiveEventType or Enum.Parse throws.
+            var type = rule.Trigger == RuleTriggerType.Likes ? LiveEventType.Like : rule.Trigger == RuleTriggerType.DeadFans ? LiveEventType.DeadFan : rule.Trigger == RuleTriggerType.CoinRange ? LiveEventType.Gift : Enum.Parse<LiveEventType>(rule.Trigger.ToString());
             var evt = new LiveEvent { Type = type, User = new LiveUser { Id = "test-viewer", UniqueId = "Viewer Teste", Nickname = "Viewer Teste", IsFollower = true, IsSubscriber = true, IsFriend = true }, Likes = Math.Clamp(rule.Threshold, 1, 100000), InteractionCount = Math.Clamp(rule.Threshold, 1, 1000), Comment = rule.TriggerKey, Gift = new LiveGift { Id = rule.TriggerKey, Name = rule.TriggerLabel, ImageUrl = rule.TriggerImageUrl, Coins = Math.Max(1, rule.CoinMin), Amount = 1, DeltaAmount = 1 } };
             // Carrying the rule id restricts the worker to that single rule.
             if (!_queue.Writer.TryWrite((scope, _epoch, evt, id))) throw new InvalidOperationException("Fila cheia; tente novamente.");
