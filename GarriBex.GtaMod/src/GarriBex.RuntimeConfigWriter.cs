@@ -403,12 +403,12 @@ public partial class GarriBex : Script
                     TrackedEntity o = tracked[j];
                     if (o == null || o == t || o.Kind != "vehicle" || !Exists(o.Entity))
                         continue;
-                    neighbors++;
                     Vector3 op = o.Entity.Position;
                     Vector3 pp = t.Entity.Position;
                     Vector3 d = pp - op;
                     // Apenas os vizinhos proximos.
                     if (d.Length() > 42f) continue;
+                    neighbors++;
                     neighborChecks--;
                     Function.Call(Hash.SET_ENTITY_NO_COLLISION_ENTITY, t.Entity.Handle, o.Entity.Handle, true);
                     Function.Call(Hash.SET_ENTITY_NO_COLLISION_ENTITY, o.Entity.Handle, t.Entity.Handle, true);

@@ -1,7 +1,9 @@
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using GarriBex.Core.Models;
 using GarriBex.Core.Services;
 using GarriBex.Infrastructure.Auth;
@@ -79,6 +81,43 @@ public class InfrastructureTests
         Assert.Equal(42, overlay.State.Viewers);
         overlay.AddLiveEvent(new LiveEvent { Type = LiveEventType.ViewerCount });
         Assert.Equal(0, overlay.State.Viewers);
+
+        // The page itself, in Node: a single panel that the editor leaves out comes from the state's
+        // panel list, and the LIVE time keeps counting with no new state.
+        var widgets = OverlayDefaults.Normalize(null);
+        widgets.Single(w => w.Id == "sessionTimer").Enabled = true;
+        overlay.SetWidgets(widgets);
+        overlay.SetStreamer("ana");
+        var script = Regex.Match(await http.GetStringAsync("/"), "<script>(.*)</script>", RegexOptions.Singleline).Groups[1].Value;
+        var shown = await RunPageAsync(scratch, script, await http.GetStringAsync("/api/state"), "?widget=sessionTimer");
+        Assert.Contains("left:50%;top:50%", shown[0]);
+        Assert.Contains("Tempo de LIVE", shown[0]);
+        Assert.Contains("00:00:0", shown[0]);
+        Assert.Contains("01:00:0", shown[1]);
+    }
+
+    /// <summary>
+    /// Runs the overlay page's script in Node with the given state and query, and gives what it drew,
+    /// then what it drew on the next redraw an hour later.
+    /// </summary>
+    private static async Task<string[]> RunPageAsync(Scratch scratch, string script, string state, string query)
+    {
+        var dir = Directory.CreateDirectory(Path.Combine(scratch.Paths.Root, "page")).FullName;
+        await File.WriteAllTextAsync(Path.Combine(dir, "page.js"), script);
+        await File.WriteAllTextAsync(Path.Combine(dir, "state.json"), state);
+        await File.WriteAllTextAsync(Path.Combine(dir, "run.js"), """
+            const fs=require('fs'),script=fs.readFileSync('page.js','utf8'),state=fs.readFileSync('state.json','utf8'),search=process.argv[2];
+            let shift=0,redraw;const now=Date.now;Date.now=()=>now()+shift;
+            const el=()=>({innerHTML:'',style:{setProperty(){}},dataset:{}}),els={root:el(),stage:el(),'custom-css':el()};
+            Object.assign(globalThis,{window:globalThis,document:{documentElement:{dataset:{}},getElementById:id=>els[id]},location:{search},innerWidth:1920,innerHeight:1080,addEventListener(){},setTimeout(){},setInterval:f=>redraw=f,fetch:async()=>({ok:true,json:async()=>JSON.parse(state)})});
+            new Function(script)();
+            setImmediate(()=>{const first=els.root.innerHTML;shift=3600e3;redraw();console.log(JSON.stringify([first,els.root.innerHTML]))});
+            """);
+        var start = new ProcessStartInfo("node") { RedirectStandardOutput = true, WorkingDirectory = dir, ArgumentList = { "run.js", query } };
+        using var node = Process.Start(start)!;
+        var output = await node.StandardOutput.ReadToEndAsync();
+        await node.WaitForExitAsync();
+        return JsonSerializer.Deserialize<string[]>(output)!;
     }
 
     [Fact]

@@ -39,12 +39,10 @@ public static class OverlayDefaults
             widget.MaxItems = Math.Clamp(widget.MaxItems, 1, 50);
             result.Add(widget);
         }
-        var y = 0;
         foreach (var (id, name, maxItems) in Builtins)
         {
             if (seen.Add(id))
-                result.Add(new OverlayWidgetConfig { Id = id, Name = name, MaxItems = maxItems, Enabled = id == "eventRules", X = 40, Y = 40 + y });
-            y += 24;
+                result.Add(new OverlayWidgetConfig { Id = id, Name = name, MaxItems = maxItems, Enabled = id == "eventRules", X = 50, Y = 50 });
         }
         return result;
     }
